@@ -1,0 +1,31 @@
+using SolbeVo.Device_Discovery;
+using SolbeVo.Ethernet.IDP;
+
+namespace SolbeVo.Device_Interfaces.Ethernet
+{
+    /// <summary>
+    /// Configuration interface for an IDP device. It adds no operations and only reports whether a
+    /// device is held.
+    /// </summary>
+    public class IdpConfigurationInterface : BaseConfigurationInterface
+    {
+        protected IdpDevice _activeDevice;
+
+        public IdpConfigurationInterface(IdpDevice activeDevice)
+            : base(activeDevice)
+        {
+            _activeDevice = activeDevice;
+        }
+
+        /// <summary>
+        /// Connected only means a device object is held. Nothing is sent to the device.
+        /// </summary>
+        public override InterfaceConnectionStatus GetConnectionStatus()
+        {
+            if (_activeDevice != null && CanDoInterfaceOperations)
+                return InterfaceConnectionStatus.Connected;
+            else
+                return InterfaceConnectionStatus.NotConnected;
+        }
+    }
+}
