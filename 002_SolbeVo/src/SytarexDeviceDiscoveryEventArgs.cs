@@ -3,7 +3,6 @@ using System.Timers;
 using System.Management;
 
 using SolbeVo.Device_Discovery;
-using SolbeVo.Ethernet.IDP.Device_Discovery;
 
 using SolbeVo.Ethernet.IDP;
 

@@ -5,7 +5,7 @@ using SolbeVo.Device_Interfaces.Custom;
 using SolbeVo.Device_Interfaces.Ethernet;
 using SolbeVo.Device_Interfaces.USB;
 using SolbeVo.Ethernet.IDP;
-using SolbeVo.Usb.SytarexUsb;
+using static SolbeVo.Usb.SytarexUsb;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -726,7 +726,7 @@ namespace SolbeVo
 		/// list entry and is the management path from the start. This replaces the dictionary and
 		/// busy lock made by the chained constructor.
 		/// </summary>
-		internal SytarexOnlineDevice(IActiveDevice device, CommunicationInterfaces activeManagementInterfaces) : this(device.ProductId, activeManagementInterfaces, CommunicationInterfaces.NONE, CommunicationInterfaces.NONE, CommunicationInterfaces.NONE)
+		internal SytarexOnlineDevice(IActiveDevice device, CommunicationInterfaces activeManagementInterfaces, string customInterfaceDllName = null) : this(device.ProductId, activeManagementInterfaces, CommunicationInterfaces.NONE, CommunicationInterfaces.NONE, CommunicationInterfaces.NONE, customInterfaceDllName)
 		{
 			this._activeDevices = new Dictionary<CommunicationInterfaces, SytarexOnlineDevice.ActiveDeviceList>();
 			this._activeDevices.Add(activeManagementInterfaces, new SytarexOnlineDevice.ActiveDeviceList(device.PriorityComparer)

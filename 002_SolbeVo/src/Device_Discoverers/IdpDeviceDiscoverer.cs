@@ -8,7 +8,8 @@ using System.Net.Sockets;
 
 using SolbeVo.Device_Discovery;
 using SolbeVo.Device_Discoverers;
-using static SolbeVo.Ethernet.IDP;
+using SolbeVo.Ethernet.IDP;
+using static SolbeVo.Ethernet.IDP.IdpDevice;
 
 namespace SolbeVo.Device_Discoverers
 {
