@@ -549,7 +549,7 @@ namespace SolbeVo.Device_Discoverers
                             {
                                 /// Increment responsiveness tracker if and only if this is a local device. 
                                 /// Framework-registered devices are always broadcast to. 
-                                if (!device.IsRemoteDevice)
+                                if (!device.IsRemoteDevice || RemoteDiscoverThread == null) // remote ones too once ClearRemoteDevices ended the remote thread
                                 {
                                     _unresponsiveDevices[device]++;
                                 }
