@@ -547,9 +547,9 @@ namespace SolbeVo.Device_Discoverers
                             }
                             else if (_unresponsiveDevices.ContainsKey(device))
                             {
-                                /// Increment responsiveness tracker if and only if this is a local device. 
-                                /// Framework-registered devices are always broadcast to. 
-                                if (!device.IsRemoteDevice || RemoteDiscoverThread == null) // remote ones too once ClearRemoteDevices ended the remote thread
+                                /// Increment responsiveness tracker for a local device, and for a remote one
+                                /// once ClearRemoteDevices has ended the remote thread that counts its misses.
+                                if (!device.IsRemoteDevice || RemoteDiscoverThread == null)
                                 {
                                     _unresponsiveDevices[device]++;
                                 }
