@@ -12,7 +12,8 @@ firmware=${1:-$work/firmware.bin}
 [ -n "${1:-}" ] || head -c 4096 /dev/urandom > "$firmware"
 
 /usr/bin/python3 stubs/idp_device.py "ip=127.0.0.2,mac=02:00:00:00:00:02,product=0x3100,name=NET-DEMO,user=admin,password=secret,info=Network example device" > "$work/idp.log" &
-mkdir "$work/ftp" && /usr/bin/python3 -m pyftpdlib -i 127.0.0.2 -p 21 -u admin -P secret -d "$work/ftp" -w 2> "$work/ftp.log" &
+mkdir "$work/ftp"
+/usr/bin/python3 -m pyftpdlib -i 127.0.0.2 -p 21 -u admin -P secret -d "$work/ftp" -w 2> "$work/ftp.log" &
 export SYTAREX_USB_DEVICES=$work/usb
 mkdir "$SYTAREX_USB_DEVICES" && printf 'product_id=0x2001\nname=USB-DEMO\n' > "$SYTAREX_USB_DEVICES/unit1.device"
 sleep 1
