@@ -119,6 +119,10 @@ namespace SolbeVo.Tests
 
             Assert.Equal(new[] { "ccc", "bb", "a", "a" }, collection);
             Assert.All(actions, action => Assert.Equal(NotifyCollectionChangedAction.Move, action));
+
+            var repeated = new ObservableCollection<int> { 3, 1, 2, 1 };
+            repeated.Sort(Comparer<int>.Default);
+            Assert.Equal(new[] { 1, 1, 2, 3 }, repeated);
         }
     }
 }

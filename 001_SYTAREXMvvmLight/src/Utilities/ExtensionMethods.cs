@@ -137,12 +137,12 @@ namespace SYTAREX.MvvmLight.Utilities
                 // Sorting a copy and moving items raises Move notifications rather than a Reset.
                 List<T> itCopy = collection.ToList<T>();
                 itCopy.Sort(comparer);
-                foreach (T item in itCopy)
+                for (int index = 0; index < itCopy.Count; index++)
                 {
-                    // Moves run in sorted order, so each item is placed at its final index;
-                    // IndexOf finds the first match, so duplicate or equal-valued items may not
-                    // end up in comparer order.
-                    collection.Move(collection.IndexOf(item), itCopy.IndexOf(item));
+                    // Moves run in sorted order, so each item is placed at its final index; it is
+                    // taken from its current place at or after that index, so duplicate and
+                    // equal-valued items end up in comparer order too.
+                    collection.Move(collection.Skip(index).ToList().IndexOf(itCopy[index]) + index, index);
                 }
             }
         }
