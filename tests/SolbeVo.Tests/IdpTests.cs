@@ -65,8 +65,7 @@ namespace SolbeVo.Tests
                 SytarexOnlineDevice device = discovery.WaitAttached("127.0.0.41");
                 SytarexOnlineDevice wrong = discovery.WaitAttached("127.0.0.42");
 
-                Assert.True(device.ManagementInterface.ResetDevice()); // the login round
-                Assert.True(device.ManagementInterface.ResetDevice()); // the reboot
+                Assert.True(device.ManagementInterface.ResetDevice()); // logs in, then reboots
                 Assert.False(device.ManagementInterface.GetCompatibilityId(out uint compatibilityId)); // rebooting
                 Assert.True(IdpDiscovery.WaitUntil(() => device.ManagementInterface.GetCompatibilityId(out compatibilityId), 10000));
 
@@ -77,9 +76,9 @@ namespace SolbeVo.Tests
         [Fact]
         public void ManagementInterfaceReadsStatusInfoCompatibilityIdAndPortStatistics()
         {
-            using (IdpStandIn standIn = new IdpStandIn("ip=127.0.0.51,mac=02:00:00:00:00:51,product=0x3011,status=8,compat=0x3010,info=Stand-in info text",
-                                                       "ip=127.0.0.52,mac=02:00:00:00:00:52,product=0x3101,name=EIP4CCPU,status=2"))
-            using (IdpDiscovery discovery = new IdpDiscovery(Product(0x3011), Product(0x3101)))
+            using (IdpStandIn standIn = new IdpStandIn("ip=127.0.0.51,mac=02:00:00:00:00:51,product=0x3011,status=8,compat=0x3010,user=admin,password=secret",
+                                                       "ip=127.0.0.52,mac=02:00:00:00:00:52,product=0x3101,name=EIP4CCPU,status=2,info=Stand-in info text,user=admin,password=secret"))
+            using (IdpDiscovery discovery = new IdpDiscovery(Product(0x3011, "admin", "secret"), Product(0x3101, "admin", "secret")))
             {
                 BaseManagementInterface management = discovery.WaitAttached("127.0.0.51").ManagementInterface;
                 BaseManagementInterface eip4ccpu = discovery.WaitAttached("127.0.0.52").ManagementInterface;
@@ -89,8 +88,9 @@ namespace SolbeVo.Tests
                 Assert.True(eip4ccpu.GetDeviceStatus(out status));
                 Assert.Equal(SytarexDeviceStatus.RECORDING, status);
 
-                Assert.True(management.GetDeviceInfo(out string info));
-                Assert.Contains("02:00:00:00:00:51", info);
+                // The first request on each device logs in and is then sent again.
+                Assert.True(eip4ccpu.GetDeviceInfo(out string info));
+                Assert.Contains("02:00:00:00:00:52", info);
                 Assert.EndsWith("\n\nStand-in info text", info);
 
                 Assert.True(management.GetCompatibilityId(out uint compatibilityId));
@@ -98,7 +98,7 @@ namespace SolbeVo.Tests
 
                 Assert.True(management.GetPortStatistics(0, out uint tx1, out uint rx1, out uint err1));
                 Assert.True(management.GetPortStatistics(0, out uint tx2, out uint rx2, out uint err2));
-                Assert.True(rx2 > rx1 && tx2 > tx1 && rx1 > 0);
+                Assert.True(rx2 > rx1 && tx2 > tx1 && rx1 > 0 && tx1 > 0);
                 Assert.False(management.GetPortStatistics(7, out tx1, out rx1, out err1));
             }
         }
@@ -114,7 +114,6 @@ namespace SolbeVo.Tests
                 Assert.Equal(new object[] { false, "127.0.0.61", "255.0.0.0", "127.0.0.1" }, new object[] { dhcp, ip.ToString(), mask.ToString(), gateway.ToString() });
 
                 IPAddress newMask = IPAddress.Parse("255.255.0.0"), newGateway = IPAddress.Parse("127.0.0.254");
-                Assert.True(device.ManagementInterface.SetNetworkSettings(false, ip, newMask, newGateway)); // the login round
                 Assert.True(device.ManagementInterface.SetNetworkSettings(false, ip, newMask, newGateway));
                 Assert.True(IdpDiscovery.WaitUntil(() => device.ManagementInterface.GetNetworkSettings(out dhcp, out ip, out mask, out gateway) &&
                     newMask.Equals(mask) && newGateway.Equals(gateway), 20000));

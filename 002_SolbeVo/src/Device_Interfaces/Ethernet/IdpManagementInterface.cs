@@ -77,46 +77,54 @@ namespace SolbeVo.Device_Interfaces.Ethernet
 
                     lock (IdpDevice.AtomicRequestLock)
                     {
-                        // Choose the route. A remote device is reached at its remote address, and
-                        // also at its management port when behind NAT. A reachable local device is
-                        // reached at its static IP. Otherwise the request goes out with only the
-                        // MAC.
-                        if (_activeDevice.IsRemoteDevice && remoteDetails != null)
+                        // A request answered with NEED_AUTH is sent once more, by the same route,
+                        // after a successful login.
+                        Boolean loggedIn = false, sendAgain;
+                        do
                         {
-                            if (remoteDetails.UsesNAT)
-                                result = IdpDevice.IdpClientRebootRequest(deviceMacAddress, remoteDetails.IpAddress, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
-                            else
-                                result = IdpDevice.IdpClientRebootRequest(deviceMacAddress, remoteDetails.IpAddress, DEFAULT_WAIT_MS); ;
-                        }
-                        else if (IsDeviceReachable)
-                            result = IdpDevice.IdpClientRebootRequest(deviceMacAddress, _activeDevice.StaticIpAddress, DEFAULT_WAIT_MS);
-                        else
-                            result = IdpDevice.IdpClientRebootRequest(deviceMacAddress, DEFAULT_WAIT_MS);
-
-                        //* if devices requires authentication, do authenication and try again *//
-                        if (result == IdpReturnCode.IDP_RC_NEED_AUTH)
-                        {
+                            sendAgain = false;
+                            // Choose the route. A remote device is reached at its remote address, and
+                            // also at its management port when behind NAT. A reachable local device is
+                            // reached at its static IP. Otherwise the request goes out with only the
+                            // MAC.
                             if (_activeDevice.IsRemoteDevice && remoteDetails != null)
                             {
                                 if (remoteDetails.UsesNAT)
-                                    result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
+                                    result = IdpDevice.IdpClientRebootRequest(deviceMacAddress, remoteDetails.IpAddress, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
                                 else
-                                    result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                    result = IdpDevice.IdpClientRebootRequest(deviceMacAddress, remoteDetails.IpAddress, DEFAULT_WAIT_MS); ;
                             }
                             else if (IsDeviceReachable)
-                                result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, _activeDevice.StaticIpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                result = IdpDevice.IdpClientRebootRequest(deviceMacAddress, _activeDevice.StaticIpAddress, DEFAULT_WAIT_MS);
                             else
-                                result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                result = IdpDevice.IdpClientRebootRequest(deviceMacAddress, DEFAULT_WAIT_MS);
 
-                            // Only one login is tried. A second NEED_AUTH becomes an exception.
-                            // After a successful login the reboot is not sent again, so the caller
-                            // must retry.
+                            //* if devices requires authentication, do authenication and try again *//
                             if (result == IdpReturnCode.IDP_RC_NEED_AUTH)
-                                throw new AuthenticationException();
-                        }
+                            {
+                                // A NEED_AUTH to the request sent again after the login becomes an
+                                // exception.
+                                if (loggedIn)
+                                    throw new AuthenticationException();
+                                if (_activeDevice.IsRemoteDevice && remoteDetails != null)
+                                {
+                                    if (remoteDetails.UsesNAT)
+                                        result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
+                                    else
+                                        result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                }
+                                else if (IsDeviceReachable)
+                                    result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, _activeDevice.StaticIpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                else
+                                    result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+
+                                // Only one login is tried. A second NEED_AUTH becomes an exception.
+                                if (result == IdpReturnCode.IDP_RC_NEED_AUTH)
+                                    throw new AuthenticationException();
+                                sendAgain = loggedIn = (result == IdpReturnCode.IDP_RC_SUCCESS);
+                            }
+                        } while (sendAgain);
                     }
-                    // When a login was needed, this reflects the result of the login, not of the
-                    // reboot.
                     status = (result == IdpReturnCode.IDP_RC_SUCCESS);
                 }
             }
@@ -259,38 +267,48 @@ namespace SolbeVo.Device_Interfaces.Ethernet
 
                         lock (IdpDevice.AtomicRequestLock)
                         {
-                            if (_activeDevice.IsRemoteDevice && remoteDetails != null)
+                            // A request answered with NEED_AUTH is sent once more, by the same route,
+                            // after a successful login.
+                            Boolean loggedIn = false, sendAgain;
+                            do
                             {
-                                if (remoteDetails.UsesNAT)
-                                    result = IdpDevice.IdpClientDeviceInfoRequest(deviceMacAddress, remoteDetails.IpAddress, out deviceInfo, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
-                                else
-                                    result = IdpDevice.IdpClientDeviceInfoRequest(deviceMacAddress, remoteDetails.IpAddress, out deviceInfo, DEFAULT_WAIT_MS);
-                            }
-                            else if (IsDeviceReachable)
-                                result = IdpDevice.IdpClientDeviceInfoRequest(deviceMacAddress, _activeDevice.StaticIpAddress, out deviceInfo, DEFAULT_WAIT_MS);
-                            else
-                                result = IdpDevice.IdpClientDeviceInfoRequest(deviceMacAddress, out deviceInfo, DEFAULT_WAIT_MS);
-
-                            //* if devices requires authentication, do authentication and try again *//
-                            if (result == IdpReturnCode.IDP_RC_NEED_AUTH)
-                            {
+                                sendAgain = false;
                                 if (_activeDevice.IsRemoteDevice && remoteDetails != null)
                                 {
                                     if (remoteDetails.UsesNAT)
-                                        result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
+                                        result = IdpDevice.IdpClientDeviceInfoRequest(deviceMacAddress, remoteDetails.IpAddress, out deviceInfo, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
                                     else
-                                        result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                        result = IdpDevice.IdpClientDeviceInfoRequest(deviceMacAddress, remoteDetails.IpAddress, out deviceInfo, DEFAULT_WAIT_MS);
                                 }
                                 else if (IsDeviceReachable)
-                                    result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, _activeDevice.StaticIpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                    result = IdpDevice.IdpClientDeviceInfoRequest(deviceMacAddress, _activeDevice.StaticIpAddress, out deviceInfo, DEFAULT_WAIT_MS);
                                 else
-                                    result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                    result = IdpDevice.IdpClientDeviceInfoRequest(deviceMacAddress, out deviceInfo, DEFAULT_WAIT_MS);
 
-                                // After a successful login, deviceInfo is not requested again, so
-                                // it may stay empty and the short layout is used.
+                                //* if devices requires authentication, do authentication and try again *//
                                 if (result == IdpReturnCode.IDP_RC_NEED_AUTH)
-                                    throw new AuthenticationException();
-                            }
+                                {
+                                    // A NEED_AUTH to the request sent again after the login becomes an
+                                    // exception.
+                                    if (loggedIn)
+                                        throw new AuthenticationException();
+                                    if (_activeDevice.IsRemoteDevice && remoteDetails != null)
+                                    {
+                                        if (remoteDetails.UsesNAT)
+                                            result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
+                                        else
+                                            result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                    }
+                                    else if (IsDeviceReachable)
+                                        result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, _activeDevice.StaticIpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                    else
+                                        result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+
+                                    if (result == IdpReturnCode.IDP_RC_NEED_AUTH)
+                                        throw new AuthenticationException();
+                                    sendAgain = loggedIn = (result == IdpReturnCode.IDP_RC_SUCCESS);
+                                }
+                            } while (sendAgain);
                         }
                     }
                 }
@@ -367,41 +385,51 @@ namespace SolbeVo.Device_Interfaces.Ethernet
 
                     lock (IdpDevice.AtomicRequestLock)
                     {
-                        if (_activeDevice.IsRemoteDevice && remoteDetails != null)
+                        // A request answered with NEED_AUTH is sent once more, by the same route,
+                        // after a successful login.
+                        Boolean loggedIn = false, sendAgain;
+                        do
                         {
-                            if (remoteDetails.UsesNAT)
-                                result = IdpDevice.IdpClientNetworkSettingRequest(deviceMacAddress, remoteDetails.IpAddress, dhcpEnabled, ipAddress, subnetMask, defaultGateway, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
-                            else
-                                result = IdpDevice.IdpClientNetworkSettingRequest(deviceMacAddress, remoteDetails.IpAddress, dhcpEnabled, ipAddress, subnetMask, defaultGateway, DEFAULT_WAIT_MS);
-                        }
-                        else if (IsDeviceReachable)
-                            result = IdpDevice.IdpClientNetworkSettingRequest(deviceMacAddress, _activeDevice.StaticIpAddress, dhcpEnabled, ipAddress, subnetMask, defaultGateway, DEFAULT_WAIT_MS);
-                        else
-                            result = IdpDevice.IdpClientNetworkSettingRequest(deviceMacAddress, dhcpEnabled, ipAddress, subnetMask, defaultGateway, DEFAULT_WAIT_MS);
-
-                        //* if devices requires authentication, do authenication and try again *//
-                        if (result == IdpReturnCode.IDP_RC_NEED_AUTH)
-                        {
+                            sendAgain = false;
                             if (_activeDevice.IsRemoteDevice && remoteDetails != null)
                             {
                                 if (remoteDetails.UsesNAT)
-                                    result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
+                                    result = IdpDevice.IdpClientNetworkSettingRequest(deviceMacAddress, remoteDetails.IpAddress, dhcpEnabled, ipAddress, subnetMask, defaultGateway, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
                                 else
-                                    result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                    result = IdpDevice.IdpClientNetworkSettingRequest(deviceMacAddress, remoteDetails.IpAddress, dhcpEnabled, ipAddress, subnetMask, defaultGateway, DEFAULT_WAIT_MS);
                             }
                             else if (IsDeviceReachable)
-                                result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, _activeDevice.StaticIpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                result = IdpDevice.IdpClientNetworkSettingRequest(deviceMacAddress, _activeDevice.StaticIpAddress, dhcpEnabled, ipAddress, subnetMask, defaultGateway, DEFAULT_WAIT_MS);
                             else
-                                result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                result = IdpDevice.IdpClientNetworkSettingRequest(deviceMacAddress, dhcpEnabled, ipAddress, subnetMask, defaultGateway, DEFAULT_WAIT_MS);
 
+                            //* if devices requires authentication, do authenication and try again *//
                             if (result == IdpReturnCode.IDP_RC_NEED_AUTH)
-                                throw (new AuthenticationException());
-                        }
+                            {
+                                // A NEED_AUTH to the request sent again after the login becomes an
+                                // exception.
+                                if (loggedIn)
+                                    throw new AuthenticationException();
+                                if (_activeDevice.IsRemoteDevice && remoteDetails != null)
+                                {
+                                    if (remoteDetails.UsesNAT)
+                                        result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
+                                    else
+                                        result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                }
+                                else if (IsDeviceReachable)
+                                    result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, _activeDevice.StaticIpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                else
+                                    result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
 
+                                if (result == IdpReturnCode.IDP_RC_NEED_AUTH)
+                                    throw (new AuthenticationException());
+                                sendAgain = loggedIn = (result == IdpReturnCode.IDP_RC_SUCCESS);
+                            }
+
+                        } while (sendAgain);
                     }
 
-                    // After a login retry this reflects the login result, and the settings are not
-                    // sent again.
                     if (result == IdpReturnCode.IDP_RC_SUCCESS)
                         returnValue = true;
                     else
@@ -464,41 +492,51 @@ namespace SolbeVo.Device_Interfaces.Ethernet
 
                     lock (IdpDevice.AtomicRequestLock)
                     {
-                        if (_activeDevice.IsRemoteDevice && remoteDetails != null)
+                        // A request answered with NEED_AUTH is sent once more, by the same route,
+                        // after a successful login.
+                        Boolean loggedIn = false, sendAgain;
+                        do
                         {
-                            if (remoteDetails.UsesNAT)
-                                result = IdpDevice.IdpClientPortStatisticsRequest(deviceMacAddress, remoteDetails.IpAddress, portIndex, out txBytes, out rxBytes, out errBytes, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
-                            else
-                                result = IdpDevice.IdpClientPortStatisticsRequest(deviceMacAddress, remoteDetails.IpAddress, portIndex, out txBytes, out rxBytes, out errBytes, DEFAULT_WAIT_MS);
-                        }
-                        else if (IsDeviceReachable)
-                            result = IdpDevice.IdpClientPortStatisticsRequest(deviceMacAddress, _activeDevice.StaticIpAddress, portIndex, out txBytes, out rxBytes, out errBytes, DEFAULT_WAIT_MS);
-                        else
-                            result = IdpDevice.IdpClientPortStatisticsRequest(deviceMacAddress, portIndex, out txBytes, out rxBytes, out errBytes, DEFAULT_WAIT_MS);
-
-                        //* if devices requires authentication, do authenication and try again *//
-                        if (result == IdpReturnCode.IDP_RC_NEED_AUTH)
-                        {
+                            sendAgain = false;
                             if (_activeDevice.IsRemoteDevice && remoteDetails != null)
                             {
                                 if (remoteDetails.UsesNAT)
-                                    result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
+                                    result = IdpDevice.IdpClientPortStatisticsRequest(deviceMacAddress, remoteDetails.IpAddress, portIndex, out txBytes, out rxBytes, out errBytes, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
                                 else
-                                    result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                    result = IdpDevice.IdpClientPortStatisticsRequest(deviceMacAddress, remoteDetails.IpAddress, portIndex, out txBytes, out rxBytes, out errBytes, DEFAULT_WAIT_MS);
                             }
                             else if (IsDeviceReachable)
-                                result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, _activeDevice.StaticIpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                result = IdpDevice.IdpClientPortStatisticsRequest(deviceMacAddress, _activeDevice.StaticIpAddress, portIndex, out txBytes, out rxBytes, out errBytes, DEFAULT_WAIT_MS);
                             else
-                                result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                result = IdpDevice.IdpClientPortStatisticsRequest(deviceMacAddress, portIndex, out txBytes, out rxBytes, out errBytes, DEFAULT_WAIT_MS);
 
+                            //* if devices requires authentication, do authenication and try again *//
                             if (result == IdpReturnCode.IDP_RC_NEED_AUTH)
-                                throw(new AuthenticationException());
+                            {
+                                // A NEED_AUTH to the request sent again after the login becomes an
+                                // exception.
+                                if (loggedIn)
+                                    throw new AuthenticationException();
+                                if (_activeDevice.IsRemoteDevice && remoteDetails != null)
+                                {
+                                    if (remoteDetails.UsesNAT)
+                                        result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
+                                    else
+                                        result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                }
+                                else if (IsDeviceReachable)
+                                    result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, _activeDevice.StaticIpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
+                                else
+                                    result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
 
-                        }
+                                if (result == IdpReturnCode.IDP_RC_NEED_AUTH)
+                                    throw(new AuthenticationException());
+                                sendAgain = loggedIn = (result == IdpReturnCode.IDP_RC_SUCCESS);
+
+                            }
+                        } while (sendAgain);
                     }
 
-                    // When a login was needed, this is the login result, and the counters are from
-                    // the first attempt, before the login.
                     status = (result == IdpReturnCode.IDP_RC_SUCCESS);
                 }
             }
