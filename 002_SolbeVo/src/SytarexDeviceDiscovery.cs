@@ -191,7 +191,7 @@ namespace SolbeVo
                            (!_registeredDevices.ContainsKey(0u) ||
                             ((~(uint)_registeredDevices[0u].SupportedManagementInterfaces & (uint)activeInterface) != 0)))
                         {
-                            devicesDetached.Add(new SytarexOnlineDevice(attachedDevice, activeInterface));
+                            devicesDetached.Add(new SytarexOnlineDevice(attachedDevice.GetActiveDevice(activeInterface), activeInterface, attachedDevice.CustomInterfaceDllName));
                         }
                     }
                 }

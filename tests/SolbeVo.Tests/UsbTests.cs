@@ -101,6 +101,33 @@ namespace SolbeVo.Tests
         }
 
         [Fact]
+        public void UnregisteringAProductTakesOnlyItsAttachedDevicesOffline()
+        {
+            var plugin = new SytarexOnlineDevice(0x7E57u, CommunicationInterfaces.CUSTOM, CommunicationInterfaces.NONE,
+                CommunicationInterfaces.NONE, CommunicationInterfaces.NONE, "TestPlugin.dll");
+            try
+            {
+                SytarexDeviceDiscovery.RegisterDevice(plugin);
+                Start(0x2001, CommunicationInterfaces.NONE, CommunicationInterfaces.NONE, CommunicationInterfaces.NONE);
+                Plug("unit", "product_id=0x2001");
+                var devices = new[] { Next(_attached), Next(_attached) }.ToDictionary(device => device.ProductId);
+
+                SytarexDeviceDiscovery.UnregisterDevice(plugin);
+                Assert.False(devices[0x7E57u].IsOnline);
+                Assert.Same(devices[0x2001u], Assert.Single(SytarexDeviceDiscovery.GetAttachedDevices()));
+
+                SytarexDeviceDiscovery.UnregisterDevice(_product);
+                Assert.False(devices[0x2001u].IsOnline);
+                Assert.Empty(SytarexDeviceDiscovery.GetAttachedDevices());
+                Assert.Empty(_detached);
+            }
+            finally
+            {
+                SytarexDeviceDiscovery.UnregisterDevice(plugin);
+            }
+        }
+
+        [Fact]
         public void ManagementCallsReachTheDeviceAndAResetDeviceComesBack()
         {
             Start(0x2002, CommunicationInterfaces.NONE, CommunicationInterfaces.NONE, CommunicationInterfaces.NONE);
