@@ -119,6 +119,7 @@ namespace SolbeVo.Tests
                 File.WriteAllBytes(ftp.PathOf("CFG/config.bin"), CONTENT);
                 Assert.True(configuration.InvalidateNetworkParameters());
                 Assert.False(File.Exists(ftp.PathOf("CFG/config.bin")));
+                Assert.Throws<WebException>(() => configuration.WriteDeviceConfiguration("CFG", CONTENT)); // a folder: the server refuses the file
 
                 BaseConfigurationInterface refused = Online(discovery, "127.0.0.72").ConfigurationInterface;
                 Assert.Throws<AuthenticationException>(() => refused.WriteDeviceConfiguration("plc.cfg", CONTENT));
@@ -143,6 +144,13 @@ namespace SolbeVo.Tests
                     Assert.True(firmware.UpdateDeviceFirmware("FW/app.bin", firmwareFile, SytarexFirmwareTypes.APPLICATION));
                     Assert.Equal(CONTENT, File.ReadAllBytes(ftp.PathOf("FW/app.bin")));
                     Assert.Equal(100, progress.Last());
+
+                    List<string> messages = new List<string>();
+                    firmware.ProgressChanged += (sender, e) => messages.Add((string)e.UserState);
+                    firmware.ProgressChanged += (sender, e) => firmware.IsOperationCancelled |= (string)e.UserState == "Writing Firmware...";
+                    Assert.False(firmware.UpdateDeviceFirmware("FW/app.bin", firmwareFile, SytarexFirmwareTypes.APPLICATION));
+                    Assert.DoesNotContain("Programming Complete", messages);
+                    Assert.Equal("Updating Firmware Failed", messages.Last());
                 }
             }
             finally

@@ -97,8 +97,8 @@ namespace SolbeVo.Device_Interfaces.Ethernet
         public override bool WriteDeviceConfiguration(string configFilePath, byte[] configBuf)
         {
             // Starts false and becomes true only after a complete upload, a delete the device
-            // answered, or a file-unavailable reply (treated as success). Every other path returns
-            // false or throws.
+            // answered, or a file-unavailable reply to a delete (treated as success). Every other
+            // path returns false or throws.
             bool opStatus = false;
             FtpWebResponse connResp = null;
             Stream dataStream;
@@ -255,6 +255,15 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                                     progress = (int)((bytesWritten * 100) / configBuf.Length);
                                                     ReportProgressChanged(progress, "Writing Configuration File...");
 
+                                                    // A cancelled upload is aborted, not closed, so the
+                                                    // device does not complete a truncated file. The
+                                                    // operation then ends as failed.
+                                                    if (bytesWritten < configBuf.Length)
+                                                    {
+                                                        ftpReq.Abort();
+                                                        throw new WebException("Operation cancelled", WebExceptionStatus.RequestCanceled);
+                                                    }
+
                                                     // Closing the request stream completes the upload.
                                                     // GetResponse then waits for the server's final
                                                     // reply to the transfer.
@@ -265,8 +274,7 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                                     if (connResp != null)
                                                     {
                                                         // A reply counts as success only if every byte was
-                                                        // written. A cancelled upload still receives a reply
-                                                        // but returns false.
+                                                        // written.
                                                         opStatus = bytesWritten >= configBuf.Length;
                                                     }
                                                 }
@@ -324,10 +332,12 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                 if (webResp != null)
                                 {
                                     // Codes 550 and 450 mean the file is absent or unavailable.
-                                    // This is treated as success for both delete and upload, and
-                                    // the method returns true.
-                                    if (webResp.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable ||
-                                        webResp.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailableOrBusy)
+                                    // For a delete this is treated as success, and the method
+                                    // returns true. For an upload it is a failure, thrown below
+                                    // with the server's status text.
+                                    if (configBuf == null &&
+                                        (webResp.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable ||
+                                         webResp.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailableOrBusy))
                                     {
                                         progress = 100;
                                         ReportProgressChanged(progress, "Writing Configuration File...");
@@ -419,7 +429,7 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                 }
             }
 
-            // For a delete or a file-unavailable reply, true does not mean any bytes were
+            // For a delete, or a file-unavailable reply to one, true does not mean any bytes were
             // transferred.
             return opStatus;
         }

@@ -210,8 +210,8 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                                         bw.Write(fileData, bytesWritten, chunkLen);
 
                                                         // After a cancel the partial chunk count leaves
-                                                        // bytesWritten below the length, so opStatus ends
-                                                        // false.
+                                                        // bytesWritten below the length, so the upload is
+                                                        // aborted below.
                                                         if (CheckIsOperationCancelled()) break;
 
                                                         bytesWritten += chunkLen;
@@ -219,6 +219,15 @@ namespace SolbeVo.Device_Interfaces.Ethernet
 
                                                     progress = (int)(75f * (bytesWritten / (float)fileData.Length) + 0.5);
                                                     ReportProgressChanged(progress, "Programming...");
+
+                                                    // A cancelled upload is aborted, not closed, so the
+                                                    // device does not complete a truncated file. The
+                                                    // update then ends as failed.
+                                                    if (bytesWritten < fileData.Length)
+                                                    {
+                                                        ftpReq.Abort();
+                                                        throw new WebException("Operation cancelled", WebExceptionStatus.RequestCanceled);
+                                                    }
 
                                                     dataStream.Close();
 
