@@ -137,6 +137,10 @@ namespace SolbeVo.Tests
                     Assert.True(data.WriteDeviceData(0x20, (uint)written.Length, written));
                     Assert.True(data.ReadDeviceData(0x20, (uint)written.Length, out byte[] read));
                     Assert.Equal(written, read);
+
+                    // Past the end of the device's register table: the first chunk fits, the next is refused.
+                    Assert.False(data.WriteDeviceData(0xFFC8, (uint)written.Length, written));
+                    Assert.False(data.ReadDeviceData(0xFFC8, (uint)written.Length, out read));
                 }
             }
         }

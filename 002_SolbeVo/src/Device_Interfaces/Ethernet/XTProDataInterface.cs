@@ -149,6 +149,10 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                     curLen = numDataElements - n * 50;
                                 }
 
+                                // Each chunk must succeed on its own. A failed chunk ends the
+                                // write, and the method returns false.
+                                didWrite = false;
+
                                 if (_connectionStream != null)
                                 {
                                     // The ref and len fields count registers, not bytes, and are
@@ -193,9 +197,6 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                             xmlResponse = request.Root.Element("write_db");
                                             if (xmlResponse != null)
                                             {
-                                                // The result reflects only the last chunk. A failed
-                                                // echo check in an earlier chunk is overwritten when
-                                                // a later chunk succeeds.
                                                 didWrite = true;
 
                                                 xmlMessage = xmlResponse.Element("ref");
@@ -217,6 +218,11 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                             }
                                         }
                                     }
+                                }
+
+                                if (!didWrite)
+                                {
+                                    break;
                                 }
                             }
                         }
@@ -287,6 +293,9 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                     curLen = numDataElements - n * 50;
                                 }
 
+                                // As in WriteDeviceData, a failed chunk ends the read with false.
+                                didRead = false;
+
                                 if (_connectionStream != null)
                                 {
                                     request = new XDocument(new XElement("xreq",
@@ -330,9 +339,9 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                                     values = xmlResponse.Elements("val");
 
                                                     // The reply must hold exactly one val element per
-                                                    // requested register, or no bytes from this chunk
-                                                    // are stored.
-                                                    if (values != null && values.Count() == curLen)
+                                                    // requested register, or the read fails.
+                                                    didRead = values != null && values.Count() == curLen;
+                                                    if (didRead)
                                                     {
                                                         valueEnum = values.GetEnumerator();
                                                         if (valueEnum != null)
@@ -370,6 +379,11 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                             }
                                         }
                                     }
+                                }
+
+                                if (!didRead)
+                                {
+                                    break;
                                 }
                             }
                         }
