@@ -49,36 +49,41 @@ namespace SolbeVo
             // replacing them. Each interface mask is OR-ed into the existing entry, and a
             // non-empty DLL name replaces the stored one. For example, an existing management mask
             // of IDP combined with a new SYTAREX_USB gives IDP|SYTAREX_USB.
-            if (device.ProductId == 0u &&
-                _registeredDevices.ContainsKey(0u))
+            // Written under the lock that the discovery event handlers hold while they read the
+            // registered products.
+            lock (_eventSyncLock)
             {
-                _registeredDevices[0u] = new SytarexOnlineDevice(
-                    (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedManagementInterfaces |
-                        (uint)device.SupportedManagementInterfaces),
-                    (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedDataInterfaces |
-                        (uint)device.SupportedDataInterfaces),
-                    (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedConfigurationInterfaces |
-                        (uint)device.SupportedConfigurationInterfaces),
-                    (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedFirmwareInterfaces |
-                        (uint)device.SupportedFirmwareInterfaces),
-                    string.IsNullOrEmpty(device.CustomInterfaceDllName) ? _registeredDevices[0u].CustomInterfaceDllName : device.CustomInterfaceDllName);
-            }
-            else if (_registeredDevices.ContainsKey(device.ProductId))
-            {
-                _registeredDevices[device.ProductId] = new SytarexOnlineDevice(
-                    (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedManagementInterfaces |
-                        (uint)device.SupportedManagementInterfaces),
-                    (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedDataInterfaces |
-                        (uint)device.SupportedDataInterfaces),
-                    (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedConfigurationInterfaces |
-                        (uint)device.SupportedConfigurationInterfaces),
-                    (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedFirmwareInterfaces |
-                        (uint)device.SupportedFirmwareInterfaces),
-                    string.IsNullOrEmpty(device.CustomInterfaceDllName) ? _registeredDevices[device.ProductId].CustomInterfaceDllName : device.CustomInterfaceDllName);
-            }
-            else
-            {
-                _registeredDevices.Add(device.ProductId, device);
+                if (device.ProductId == 0u &&
+                    _registeredDevices.ContainsKey(0u))
+                {
+                    _registeredDevices[0u] = new SytarexOnlineDevice(
+                        (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedManagementInterfaces |
+                            (uint)device.SupportedManagementInterfaces),
+                        (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedDataInterfaces |
+                            (uint)device.SupportedDataInterfaces),
+                        (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedConfigurationInterfaces |
+                            (uint)device.SupportedConfigurationInterfaces),
+                        (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedFirmwareInterfaces |
+                            (uint)device.SupportedFirmwareInterfaces),
+                        string.IsNullOrEmpty(device.CustomInterfaceDllName) ? _registeredDevices[0u].CustomInterfaceDllName : device.CustomInterfaceDllName);
+                }
+                else if (_registeredDevices.ContainsKey(device.ProductId))
+                {
+                    _registeredDevices[device.ProductId] = new SytarexOnlineDevice(
+                        (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedManagementInterfaces |
+                            (uint)device.SupportedManagementInterfaces),
+                        (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedDataInterfaces |
+                            (uint)device.SupportedDataInterfaces),
+                        (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedConfigurationInterfaces |
+                            (uint)device.SupportedConfigurationInterfaces),
+                        (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedFirmwareInterfaces |
+                            (uint)device.SupportedFirmwareInterfaces),
+                        string.IsNullOrEmpty(device.CustomInterfaceDllName) ? _registeredDevices[device.ProductId].CustomInterfaceDllName : device.CustomInterfaceDllName);
+                }
+                else
+                {
+                    _registeredDevices.Add(device.ProductId, device);
+                }
             }
 
             // Only one discoverer is created per channel kind, and only one custom discoverer per
@@ -144,36 +149,39 @@ namespace SolbeVo
             // Unregistering clears the given bits from the stored masks. The whole entry is
             // removed only when the masks match exactly. A non-empty DLL name on the argument
             // clears the stored name.
-            if (device.ProductId == 0u &&
-                _registeredDevices.ContainsKey(0u) &&
-                (_registeredDevices[0u].SupportedManagementInterfaces != device.SupportedManagementInterfaces ||
-                 _registeredDevices[0u].SupportedDataInterfaces != device.SupportedDataInterfaces ||
-                 _registeredDevices[0u].SupportedConfigurationInterfaces != device.SupportedConfigurationInterfaces ||
-                 _registeredDevices[0u].SupportedFirmwareInterfaces != device.SupportedFirmwareInterfaces))
+            lock (_eventSyncLock)
             {
-                _registeredDevices[0u] = new SytarexOnlineDevice(
-                    (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedManagementInterfaces & ~(uint)device.SupportedManagementInterfaces),
-                    (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedDataInterfaces & ~(uint)device.SupportedDataInterfaces),
-                    (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedConfigurationInterfaces & ~(uint)device.SupportedConfigurationInterfaces),
-                    (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedFirmwareInterfaces & ~(uint)device.SupportedFirmwareInterfaces),
-                    string.IsNullOrEmpty(device.CustomInterfaceDllName) ? _registeredDevices[0u].CustomInterfaceDllName : null);
-            }
-            else if (_registeredDevices.ContainsKey(device.ProductId) &&
-                (_registeredDevices[device.ProductId].SupportedManagementInterfaces != device.SupportedManagementInterfaces ||
-                 _registeredDevices[device.ProductId].SupportedDataInterfaces != device.SupportedDataInterfaces ||
-                 _registeredDevices[device.ProductId].SupportedConfigurationInterfaces != device.SupportedConfigurationInterfaces ||
-                 _registeredDevices[device.ProductId].SupportedFirmwareInterfaces != device.SupportedFirmwareInterfaces))
-            {
-                _registeredDevices[device.ProductId] = new SytarexOnlineDevice(
-                    (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedManagementInterfaces & ~(uint)device.SupportedManagementInterfaces),
-                    (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedDataInterfaces & ~(uint)device.SupportedDataInterfaces),
-                    (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedConfigurationInterfaces & ~(uint)device.SupportedConfigurationInterfaces),
-                    (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedFirmwareInterfaces & ~(uint)device.SupportedFirmwareInterfaces),
-                    string.IsNullOrEmpty(device.CustomInterfaceDllName) ? _registeredDevices[device.ProductId].CustomInterfaceDllName : null);
-            }
-            else
-            {
-                _registeredDevices.Remove(device.ProductId);
+                if (device.ProductId == 0u &&
+                    _registeredDevices.ContainsKey(0u) &&
+                    (_registeredDevices[0u].SupportedManagementInterfaces != device.SupportedManagementInterfaces ||
+                     _registeredDevices[0u].SupportedDataInterfaces != device.SupportedDataInterfaces ||
+                     _registeredDevices[0u].SupportedConfigurationInterfaces != device.SupportedConfigurationInterfaces ||
+                     _registeredDevices[0u].SupportedFirmwareInterfaces != device.SupportedFirmwareInterfaces))
+                {
+                    _registeredDevices[0u] = new SytarexOnlineDevice(
+                        (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedManagementInterfaces & ~(uint)device.SupportedManagementInterfaces),
+                        (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedDataInterfaces & ~(uint)device.SupportedDataInterfaces),
+                        (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedConfigurationInterfaces & ~(uint)device.SupportedConfigurationInterfaces),
+                        (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedFirmwareInterfaces & ~(uint)device.SupportedFirmwareInterfaces),
+                        string.IsNullOrEmpty(device.CustomInterfaceDllName) ? _registeredDevices[0u].CustomInterfaceDllName : null);
+                }
+                else if (_registeredDevices.ContainsKey(device.ProductId) &&
+                    (_registeredDevices[device.ProductId].SupportedManagementInterfaces != device.SupportedManagementInterfaces ||
+                     _registeredDevices[device.ProductId].SupportedDataInterfaces != device.SupportedDataInterfaces ||
+                     _registeredDevices[device.ProductId].SupportedConfigurationInterfaces != device.SupportedConfigurationInterfaces ||
+                     _registeredDevices[device.ProductId].SupportedFirmwareInterfaces != device.SupportedFirmwareInterfaces))
+                {
+                    _registeredDevices[device.ProductId] = new SytarexOnlineDevice(
+                        (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedManagementInterfaces & ~(uint)device.SupportedManagementInterfaces),
+                        (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedDataInterfaces & ~(uint)device.SupportedDataInterfaces),
+                        (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedConfigurationInterfaces & ~(uint)device.SupportedConfigurationInterfaces),
+                        (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedFirmwareInterfaces & ~(uint)device.SupportedFirmwareInterfaces),
+                        string.IsNullOrEmpty(device.CustomInterfaceDllName) ? _registeredDevices[device.ProductId].CustomInterfaceDllName : null);
+                }
+                else
+                {
+                    _registeredDevices.Remove(device.ProductId);
+                }
             }
 
             // For each attached device whose product is no longer registered, a detach is
@@ -363,84 +371,89 @@ namespace SolbeVo
                 int value;
                 SytarexOnlineDevice onlineDevice;
                 bool attachEvent = false, addActiveInterface = false;
-                lock (_eventSyncLock)
+                try
                 {
-                    // Handlers take turns in the order their threads enqueued: a thread waits here
-                    // until its own ID is at the head of the queue, so attach and detach events
-                    // are processed one at a time and in arrival order. The same thread ID can be
-                    // queued more than once if a handler re-enters on that thread.
-                    while (!_eventSyncQueue.TryPeek(out value) || value != Thread.CurrentThread.ManagedThreadId)
+                    lock (_eventSyncLock)
                     {
-                        Monitor.Wait(_eventSyncLock);
-                    }
-
-                    lock (_attachedDevices)
-                    {
-                        onlineDevice = _attachedDevices.Find(device => e.Device.IsSameDevice(device));
-                    }
-
-                    if (onlineDevice != null && (onlineDevice.SupportedManagementInterfaces & e.Device.ActiveManagementInterface) != CommunicationInterfaces.NONE)
-                    {
-                        // This attach completes a reset only when it comes back on the same
-                        // management interface that was recorded when the device dropped during
-                        // the reset. Only then is DeviceAttached raised again for a device that is
-                        // already tracked.
-                        if (onlineDevice.ResetIssued &&
-                            _activeResettingInterfaces.TryGetValue(onlineDevice, out Enum activeResetInterface) &&
-                            activeResetInterface.Equals(e.Device.ActiveManagementInterface))
+                        // Handlers take turns in the order their threads enqueued: a thread waits here
+                        // until its own ID is at the head of the queue, so attach and detach events
+                        // are processed one at a time and in arrival order. The same thread ID can be
+                        // queued more than once if a handler re-enters on that thread.
+                        while (!_eventSyncQueue.TryPeek(out value) || value != Thread.CurrentThread.ManagedThreadId)
                         {
+                            Monitor.Wait(_eventSyncLock);
+                        }
+
+                        lock (_attachedDevices)
+                        {
+                            onlineDevice = _attachedDevices.Find(device => e.Device.IsSameDevice(device));
+                        }
+
+                        if (onlineDevice != null && (onlineDevice.SupportedManagementInterfaces & e.Device.ActiveManagementInterface) != CommunicationInterfaces.NONE)
+                        {
+                            // This attach completes a reset only when it comes back on the same
+                            // management interface that was recorded when the device dropped during
+                            // the reset. Only then is DeviceAttached raised again for a device that is
+                            // already tracked.
+                            if (onlineDevice.ResetIssued &&
+                                _activeResettingInterfaces.TryGetValue(onlineDevice, out Enum activeResetInterface) &&
+                                activeResetInterface.Equals(e.Device.ActiveManagementInterface))
+                            {
+                                attachEvent = true;
+                                _activeResettingInterfaces.Remove(onlineDevice);
+                                onlineDevice.ResetIssued = false;
+                            }
+
+                            addActiveInterface = true;
+                        }
+                        else if (_registeredDevices.ContainsKey(0u) && (_registeredDevices[0u].SupportedManagementInterfaces & e.Device.ActiveManagementInterface) != CommunicationInterfaces.NONE)
+                        {
+                            onlineDevice = new SytarexOnlineDevice(_registeredDevices[0u], e.Device);
+                            lock (_attachedDevices)
+                            {
+                                _attachedDevices.Add(onlineDevice);
+                            }
+
                             attachEvent = true;
-                            _activeResettingInterfaces.Remove(onlineDevice);
-                            onlineDevice.ResetIssued = false;
                         }
-
-                        addActiveInterface = true;
-                    }
-                    else if (_registeredDevices.ContainsKey(0u) && (_registeredDevices[0u].SupportedManagementInterfaces & e.Device.ActiveManagementInterface) != CommunicationInterfaces.NONE)
-                    {
-                        onlineDevice = new SytarexOnlineDevice(_registeredDevices[0u], e.Device);
-                        lock (_attachedDevices)
+                        else if (_registeredDevices.ContainsKey(e.Device.ProductId) && (_registeredDevices[e.Device.ProductId].SupportedManagementInterfaces & e.Device.ActiveManagementInterface) != CommunicationInterfaces.NONE)
                         {
-                            _attachedDevices.Add(onlineDevice);
-                        }
+                            onlineDevice = new SytarexOnlineDevice(_registeredDevices[e.Device.ProductId], e.Device);
+                            lock (_attachedDevices)
+                            {
+                                _attachedDevices.Add(onlineDevice);
+                            }
 
-                        attachEvent = true;
+                            attachEvent = true;
+                        }
                     }
-                    else if (_registeredDevices.ContainsKey(e.Device.ProductId) && (_registeredDevices[e.Device.ProductId].SupportedManagementInterfaces & e.Device.ActiveManagementInterface) != CommunicationInterfaces.NONE)
+
+                    if (addActiveInterface && onlineDevice != null)
                     {
-                        onlineDevice = new SytarexOnlineDevice(_registeredDevices[e.Device.ProductId], e.Device);
-                        lock (_attachedDevices)
+                        ((SytarexOnlineDevice)onlineDevice).AddActiveDevice(e.Device);
+                    }
+
+                    if (attachEvent && onlineDevice != null && DeviceAttached != null)
+                    {
+                        DeviceAttached(sender, new SytarexDeviceDiscoveryEventArgs(onlineDevice));
+                    }
+                }
+                finally
+                {
+                    // The ID stays at the head of the queue while DeviceAttached runs outside the
+                    // lock, so other handlers keep waiting until the subscribers return. It is
+                    // dequeued only now, also when a subscriber throws, and PulseAll wakes every
+                    // waiter so the next thread in line can check whether it is at the head.
+                    lock (_eventSyncLock)
+                    {
+                        while (!_eventSyncQueue.TryPeek(out value) || value != Thread.CurrentThread.ManagedThreadId)
                         {
-                            _attachedDevices.Add(onlineDevice);
+                            Monitor.Wait(_eventSyncLock);
                         }
 
-                        attachEvent = true;
+                        _eventSyncQueue.TryDequeue(out value);
+                        Monitor.PulseAll(_eventSyncLock);
                     }
-                }
-
-                if (attachEvent && onlineDevice != null && DeviceAttached != null)
-                {
-                    DeviceAttached(sender, new SytarexDeviceDiscoveryEventArgs(onlineDevice));
-                }
-
-                if (addActiveInterface && onlineDevice != null)
-                {
-                    ((SytarexOnlineDevice)onlineDevice).AddActiveDevice(e.Device);
-                }
-
-                // The ID stays at the head of the queue while DeviceAttached runs outside the
-                // lock, so other handlers keep waiting until the subscribers return. It is
-                // dequeued only now, and PulseAll wakes every waiter so the next thread in line
-                // can check whether it is at the head.
-                lock (_eventSyncLock)
-                {
-                    while (!_eventSyncQueue.TryPeek(out value) || value != Thread.CurrentThread.ManagedThreadId)
-                    {
-                        Monitor.Wait(_eventSyncLock);
-                    }
-
-                    _eventSyncQueue.TryDequeue(out value);
-                    Monitor.PulseAll(_eventSyncLock);
                 }
             }
         }
@@ -453,68 +466,74 @@ namespace SolbeVo
                 int value;
                 SytarexOnlineDevice onlineDevice;
                 bool detachEvent = false;
-                lock (_eventSyncLock)
+                try
                 {
-                    while (!_eventSyncQueue.TryPeek(out value) || value != Thread.CurrentThread.ManagedThreadId)
+                    lock (_eventSyncLock)
                     {
-                        Monitor.Wait(_eventSyncLock);
-                    }
-
-                    lock (_attachedDevices)
-                    {
-                        onlineDevice = _attachedDevices.Find(device => e.Device.IsSameDevice(device));
-                    }
-
-                    if (onlineDevice != null && (onlineDevice.SupportedManagementInterfaces & e.Device.ActiveManagementInterface) != CommunicationInterfaces.NONE)
-                    {
-                        // The first detach seen after a reset is issued records which management
-                        // interface went down. The matching re-attach and detach logic later
-                        // compares against this recorded value.
-                        if (onlineDevice.ResetIssued && onlineDevice.ActiveManagementInterface.Equals(e.Device.ActiveManagementInterface) && !_activeResettingInterfaces.TryGetValue(onlineDevice, out Enum temp))
+                        while (!_eventSyncQueue.TryPeek(out value) || value != Thread.CurrentThread.ManagedThreadId)
                         {
-                            _activeResettingInterfaces.Add(onlineDevice, onlineDevice.ActiveManagementInterface);
+                            Monitor.Wait(_eventSyncLock);
                         }
 
-                        onlineDevice.RemoveActiveDevice(e.Device);
-
-                        if (!onlineDevice.IsOnline)
+                        lock (_attachedDevices)
                         {
-                            if (((_registeredDevices.ContainsKey(0u) && (_registeredDevices[0u].SupportedManagementInterfaces & e.Device.ActiveManagementInterface) != CommunicationInterfaces.NONE) ||
-                                (_registeredDevices.ContainsKey(e.Device.ProductId) && (_registeredDevices[e.Device.ProductId].SupportedManagementInterfaces & e.Device.ActiveManagementInterface) != CommunicationInterfaces.NONE)) &&
-                                (!onlineDevice.ResetIssued || !_activeResettingInterfaces.TryGetValue(onlineDevice, out temp) || temp.Equals(e.Device.ActiveManagementInterface)))
+                            onlineDevice = _attachedDevices.Find(device => e.Device.IsSameDevice(device));
+                        }
+
+                        if (onlineDevice != null && (onlineDevice.SupportedManagementInterfaces & e.Device.ActiveManagementInterface) != CommunicationInterfaces.NONE)
+                        {
+                            // The first detach seen after a reset is issued records which management
+                            // interface went down. The matching re-attach and detach logic later
+                            // compares against this recorded value.
+                            if (onlineDevice.ResetIssued && onlineDevice.ActiveManagementInterface.Equals(e.Device.ActiveManagementInterface) && !_activeResettingInterfaces.TryGetValue(onlineDevice, out Enum temp))
+                            {
+                                _activeResettingInterfaces.Add(onlineDevice, onlineDevice.ActiveManagementInterface);
+                            }
+
+                            onlineDevice.RemoveActiveDevice(e.Device);
+
+                            if (!onlineDevice.IsOnline)
+                            {
+                                if (((_registeredDevices.ContainsKey(0u) && (_registeredDevices[0u].SupportedManagementInterfaces & e.Device.ActiveManagementInterface) != CommunicationInterfaces.NONE) ||
+                                    (_registeredDevices.ContainsKey(e.Device.ProductId) && (_registeredDevices[e.Device.ProductId].SupportedManagementInterfaces & e.Device.ActiveManagementInterface) != CommunicationInterfaces.NONE)) &&
+                                    (!onlineDevice.ResetIssued || !_activeResettingInterfaces.TryGetValue(onlineDevice, out temp) || temp.Equals(e.Device.ActiveManagementInterface)))
+                                {
+                                    detachEvent = true;
+                                }
+
+                                lock (_attachedDevices)
+                                {
+                                    _attachedDevices.Remove(onlineDevice);
+                                }
+
+                                _activeResettingInterfaces.Remove(onlineDevice);
+                                onlineDevice.ResetIssued = false;
+                            }
+                            else if (onlineDevice.ResetIssued && _activeResettingInterfaces.TryGetValue(onlineDevice, out temp) && temp.Equals(e.Device.ActiveManagementInterface))
                             {
                                 detachEvent = true;
                             }
-
-                            lock (_attachedDevices)
-                            {
-                                _attachedDevices.Remove(onlineDevice);
-                            }
-
-                            _activeResettingInterfaces.Remove(onlineDevice);
-                            onlineDevice.ResetIssued = false;
-                        }
-                        else if (onlineDevice.ResetIssued && _activeResettingInterfaces.TryGetValue(onlineDevice, out temp) && temp.Equals(e.Device.ActiveManagementInterface))
-                        {
-                            detachEvent = true;
                         }
                     }
-                }
 
-                if (detachEvent && onlineDevice != null && DeviceDetached != null)
-                {
-                    DeviceDetached(sender, new SytarexDeviceDiscoveryEventArgs(onlineDevice));
-                }
-
-                lock (_eventSyncLock)
-                {
-                    while (!_eventSyncQueue.TryPeek(out value) || value != Thread.CurrentThread.ManagedThreadId)
+                    if (detachEvent && onlineDevice != null && DeviceDetached != null)
                     {
-                        Monitor.Wait(_eventSyncLock);
+                        DeviceDetached(sender, new SytarexDeviceDiscoveryEventArgs(onlineDevice));
                     }
+                }
+                finally
+                {
+                    // Dequeued also when a subscriber throws, so other handlers do not wait forever.
+                    lock (_eventSyncLock)
+                    {
+                        while (!_eventSyncQueue.TryPeek(out value) || value != Thread.CurrentThread.ManagedThreadId)
+                        {
+                            Monitor.Wait(_eventSyncLock);
+                        }
 
-                    _eventSyncQueue.TryDequeue(out value);
-                    Monitor.PulseAll(_eventSyncLock);
+                        _eventSyncQueue.TryDequeue(out value);
+                        Monitor.PulseAll(_eventSyncLock);
+                    }
                 }
             }
         }

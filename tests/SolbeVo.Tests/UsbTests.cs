@@ -101,6 +101,20 @@ namespace SolbeVo.Tests
         }
 
         [Fact]
+        public void ASubscriberThatThrowsDoesNotHoldUpLaterAttaches()
+        {
+            SytarexDeviceDiscoveryEventHandler throwOnce = null;
+            throwOnce = (sender, e) => { SytarexDeviceDiscovery.DeviceAttached -= throwOnce; throw new InvalidOperationException(); };
+            SytarexDeviceDiscovery.DeviceAttached += throwOnce;
+            Plug("unit1", "product_id=0x2001");
+            Start(0x2001, CommunicationInterfaces.NONE, CommunicationInterfaces.NONE, CommunicationInterfaces.NONE);
+            Assert.Equal("unit1", Encoding.ASCII.GetString(Next(_attached).DeviceId)); // from the startup scan, then throwOnce throws
+
+            Plug("unit2", "product_id=0x2001");
+            Assert.Equal("unit2", Encoding.ASCII.GetString(Next(_attached).DeviceId));
+        }
+
+        [Fact]
         public void UnregisteringAProductTakesOnlyItsAttachedDevicesOffline()
         {
             var plugin = new SytarexOnlineDevice(0x7E57u, CommunicationInterfaces.CUSTOM, CommunicationInterfaces.NONE,
