@@ -696,10 +696,9 @@ namespace SolbeVo.Device_Discoverers
                                     if (ReceiveRemoteDiscoverResponse(remote.Value, remote.Key.IpAddress, IdpOptionType.IDP_OPTION_TYPE_DEV_INFO, out discoverResponse))
                                     {
                                         remote.Key.IsPresent = true;
-                                        // Add throws if one device answers twice within the
-                                        // window; the outer catch then discards all responses
-                                        // gathered on this pass.
-                                        discoverResponses.Add(remote.Key, discoverResponse);
+                                        // A device that answers twice within the window keeps
+                                        // its latest response.
+                                        discoverResponses[remote.Key] = discoverResponse;
                                     }
                                 }
                             }
