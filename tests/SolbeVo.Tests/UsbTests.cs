@@ -272,6 +272,10 @@ namespace SolbeVo.Tests
             Assert.Equal(config, File.ReadAllBytes(Path.Combine(drive, "CFG", "site.cfg")));
             Assert.True(device.ConfigurationInterface.ReadDeviceConfiguration("CFG/site.cfg", out byte[] read));
             Assert.Equal(config, read);
+            device.ConfigurationInterface.ProgressChanged += (sender, e) => device.ConfigurationInterface.IsOperationCancelled = e.ProgressPercentage == 40;
+            Assert.False(device.ConfigurationInterface.WriteDeviceConfiguration("CFG/site.cfg", new byte[2500])); // cancelled after the first chunk
+            Assert.Equal(new[] { "site.cfg" }, Directory.GetFiles(Path.Combine(drive, "CFG")).Select(Path.GetFileName));
+            Assert.Equal(config, File.ReadAllBytes(Path.Combine(drive, "CFG", "site.cfg")));
             Assert.True(device.ConfigurationInterface.WriteDeviceConfiguration("CFG/site.cfg", null));
             Assert.False(File.Exists(Path.Combine(drive, "CFG", "site.cfg")));
             Assert.True(device.ConfigurationInterface.WriteDeviceConfiguration("CFG/site.cfg", null));

@@ -166,23 +166,30 @@ namespace SolbeVo.Device_Interfaces.USB
         }
 
         /// <summary>
-        /// Writes data in chunks, reporting progress before each; false when cancelled.
+        /// Writes data in chunks, reporting progress before each; false when cancelled. The chunks
+        /// go to a part file that replaces the file only when complete, so a cancel keeps the old
+        /// file.
         /// </summary>
         internal static bool WriteFile(string filePath, byte[] data, Action<int, string> progress, Func<bool> isCancelled, string message)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(filePath));
-            using (FileStream stream = File.Create(filePath))
+            string partPath = filePath + ".part";
+            using (FileStream stream = File.Create(partPath))
             {
                 for (int done = 0; done < data.Length; done += CHUNK_SIZE)
                 {
                     progress(done * 100 / data.Length, message);
                     if (isCancelled())
                     {
+                        stream.Close();
+                        File.Delete(partPath);
                         return false;
                     }
                     stream.Write(data, done, Math.Min(CHUNK_SIZE, data.Length - done));
                 }
             }
+            File.Delete(filePath);
+            File.Move(partPath, filePath);
             return true;
         }
     }
