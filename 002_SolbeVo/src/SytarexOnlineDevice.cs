@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Text;
-using System.Threading;
 
 namespace SolbeVo
 {
@@ -379,27 +378,14 @@ namespace SolbeVo
 			set
 			{
 				_authenticationUserName = value;
-				bool lockTaken = false;
-				try
+				lock (_activeDevices)
 				{
-					Monitor.Enter(_activeDevices, ref lockTaken);
-					foreach (ActiveDeviceList current in _activeDevices.Values)
+					foreach (ActiveDeviceList paths in _activeDevices.Values)
 					{
-						using (List<IActiveDevice>.Enumerator enumerator2 = current.GetEnumerator())
+						foreach (IActiveDevice path in paths)
 						{
-							while (enumerator2.MoveNext())
-							{
-								IActiveDevice current2 = enumerator2.Current;
-								current2.AuthenticationUserName = value;
-							}
+							path.AuthenticationUserName = value;
 						}
-					}
-				}
-				finally
-				{
-					if (lockTaken)
-					{
-						Monitor.Exit(_activeDevices);
 					}
 				}
 			}
@@ -425,34 +411,21 @@ namespace SolbeVo
 				{
 					_authenticationPassword = value;
 				}
-				bool lockTaken = false;
-				try
+				lock (_activeDevices)
 				{
-					Monitor.Enter(_activeDevices, ref lockTaken);
-					foreach (ActiveDeviceList current in _activeDevices.Values)
+					foreach (ActiveDeviceList paths in _activeDevices.Values)
 					{
-						using (List<IActiveDevice>.Enumerator enumerator2 = current.GetEnumerator())
+						foreach (IActiveDevice path in paths)
 						{
-							while (enumerator2.MoveNext())
+							if (string.IsNullOrEmpty(value) && path.DeviceId != null)
 							{
-								IActiveDevice current2 = enumerator2.Current;
-								if (string.IsNullOrEmpty(value) && current2.DeviceId != null)
-								{
-									current2.AuthenticationPassword = Encoding.ASCII.GetString(current2.DeviceId);
-								}
-								else
-								{
-									current2.AuthenticationPassword = value;
-								}
+								path.AuthenticationPassword = Encoding.ASCII.GetString(path.DeviceId);
+							}
+							else
+							{
+								path.AuthenticationPassword = value;
 							}
 						}
-					}
-				}
-				finally
-				{
-					if (lockTaken)
-					{
-						Monitor.Exit(_activeDevices);
 					}
 				}
 			}
@@ -502,24 +475,15 @@ namespace SolbeVo
 		{
 			get
 			{
-				Dictionary<CommunicationInterfaces, SytarexOnlineDevice.ActiveDeviceList> dictionary = new Dictionary<CommunicationInterfaces, SytarexOnlineDevice.ActiveDeviceList>();
-				bool lockTaken = false;
-				try
+				Dictionary<CommunicationInterfaces, SytarexOnlineDevice.ActiveDeviceList> snapshot = new Dictionary<CommunicationInterfaces, SytarexOnlineDevice.ActiveDeviceList>();
+				lock (_activeDevices)
 				{
-					Monitor.Enter(_activeDevices, ref lockTaken);
-					foreach (KeyValuePair<CommunicationInterfaces, SytarexOnlineDevice.ActiveDeviceList> current in _activeDevices)
+					foreach (KeyValuePair<CommunicationInterfaces, SytarexOnlineDevice.ActiveDeviceList> entry in _activeDevices)
 					{
-						dictionary.Add(current.Key, new SytarexOnlineDevice.ActiveDeviceList(current.Value));
+						snapshot.Add(entry.Key, new SytarexOnlineDevice.ActiveDeviceList(entry.Value));
 					}
 				}
-				finally
-				{
-					if (lockTaken)
-					{
-						Monitor.Exit(_activeDevices);
-					}
-				}
-				return dictionary;
+				return snapshot;
 			}
 		}
 		public string CustomInterfaceDllName
@@ -636,16 +600,16 @@ namespace SolbeVo
 		/// <summary>
 		/// Product ID 0 is PRODUCT_ID_ANY, so IsMatchingDevice on this object accepts any product.
 		/// </summary>
-		public SytarexOnlineDevice(CommunicationInterfaces supportedManagementInterfaces, CommunicationInterfaces supportedDataInterfaces, CommunicationInterfaces supportedConfigurationInterfaces, CommunicationInterfaces supportedFirmwareInterfaces) : this(0u, supportedManagementInterfaces, supportedDataInterfaces, supportedConfigurationInterfaces, supportedFirmwareInterfaces, null)
+		public SytarexOnlineDevice(CommunicationInterfaces supportedManagementInterfaces, CommunicationInterfaces supportedDataInterfaces, CommunicationInterfaces supportedConfigurationInterfaces, CommunicationInterfaces supportedFirmwareInterfaces) : this(PRODUCT_ID_ANY, supportedManagementInterfaces, supportedDataInterfaces, supportedConfigurationInterfaces, supportedFirmwareInterfaces, null)
 		{
 		}
-		public SytarexOnlineDevice(CommunicationInterfaces supportedManagementInterfaces, CommunicationInterfaces supportedDataInterfaces, CommunicationInterfaces supportedConfigurationInterfaces, CommunicationInterfaces supportedFirmwareInterfaces, string authenticationUserName, string authenticationPassword) : this(0u, supportedManagementInterfaces, supportedDataInterfaces, supportedConfigurationInterfaces, supportedFirmwareInterfaces, null, authenticationUserName, authenticationPassword)
+		public SytarexOnlineDevice(CommunicationInterfaces supportedManagementInterfaces, CommunicationInterfaces supportedDataInterfaces, CommunicationInterfaces supportedConfigurationInterfaces, CommunicationInterfaces supportedFirmwareInterfaces, string authenticationUserName, string authenticationPassword) : this(PRODUCT_ID_ANY, supportedManagementInterfaces, supportedDataInterfaces, supportedConfigurationInterfaces, supportedFirmwareInterfaces, null, authenticationUserName, authenticationPassword)
 		{
 		}
-		public SytarexOnlineDevice(CommunicationInterfaces supportedManagementInterfaces, CommunicationInterfaces supportedDataInterfaces, CommunicationInterfaces supportedConfigurationInterfaces, CommunicationInterfaces supportedFirmwareInterfaces, string customInterfaceDllName) : this(0u, supportedManagementInterfaces, supportedDataInterfaces, supportedConfigurationInterfaces, supportedFirmwareInterfaces, customInterfaceDllName)
+		public SytarexOnlineDevice(CommunicationInterfaces supportedManagementInterfaces, CommunicationInterfaces supportedDataInterfaces, CommunicationInterfaces supportedConfigurationInterfaces, CommunicationInterfaces supportedFirmwareInterfaces, string customInterfaceDllName) : this(PRODUCT_ID_ANY, supportedManagementInterfaces, supportedDataInterfaces, supportedConfigurationInterfaces, supportedFirmwareInterfaces, customInterfaceDllName)
 		{
 		}
-		public SytarexOnlineDevice(CommunicationInterfaces supportedManagementInterfaces, CommunicationInterfaces supportedDataInterfaces, CommunicationInterfaces supportedConfigurationInterfaces, CommunicationInterfaces supportedFirmwareInterfaces, string customInterfaceDllName, string authenticationUserName, string authenticationPassword) : this(0u, supportedManagementInterfaces, supportedDataInterfaces, supportedConfigurationInterfaces, supportedFirmwareInterfaces, customInterfaceDllName, authenticationUserName, authenticationPassword)
+		public SytarexOnlineDevice(CommunicationInterfaces supportedManagementInterfaces, CommunicationInterfaces supportedDataInterfaces, CommunicationInterfaces supportedConfigurationInterfaces, CommunicationInterfaces supportedFirmwareInterfaces, string customInterfaceDllName, string authenticationUserName, string authenticationPassword) : this(PRODUCT_ID_ANY, supportedManagementInterfaces, supportedDataInterfaces, supportedConfigurationInterfaces, supportedFirmwareInterfaces, customInterfaceDllName, authenticationUserName, authenticationPassword)
 		{
 		}
 		public SytarexOnlineDevice(uint productId, CommunicationInterfaces supportedManagementInterfaces, CommunicationInterfaces supportedDataInterfaces, CommunicationInterfaces supportedConfigurationInterfaces, CommunicationInterfaces supportedFirmwareInterfaces) : this(productId, supportedManagementInterfaces, supportedDataInterfaces, supportedConfigurationInterfaces, supportedFirmwareInterfaces, null)
@@ -760,27 +724,18 @@ namespace SolbeVo
 		public SytarexOnlineDevice(SytarexOnlineDevice device)
 		{
 			this._activeDevices = new Dictionary<CommunicationInterfaces, SytarexOnlineDevice.ActiveDeviceList>();
-			bool lockTaken = false;
-			try
+			// The source's lock is held only while its lists are read.
+			lock (device._activeDevices)
 			{
-				// The source's lock is held only while its lists are read.
-				Monitor.Enter(device._activeDevices, ref lockTaken);
-				foreach (CommunicationInterfaces current in device._activeDevices.Keys)
+				foreach (CommunicationInterfaces ifc in device._activeDevices.Keys)
 				{
-					this._activeDevices.Add(current, new SytarexOnlineDevice.ActiveDeviceList(device._activeDevices[current].PriorityComparer));
-					foreach (IActiveDevice current2 in device._activeDevices[current])
+					this._activeDevices.Add(ifc, new SytarexOnlineDevice.ActiveDeviceList(device._activeDevices[ifc].PriorityComparer));
+					foreach (IActiveDevice path in device._activeDevices[ifc])
 					{
-						this._activeDevices[current].Add(current2);
-						current2.PropertyChanged += new PropertyChangedEventHandler(this.HandleActiveDevicePropertyChanged);
-						current2.PriorityChanged += new EventHandler(this.HandleActiveDevicePriorityChanged);
+						this._activeDevices[ifc].Add(path);
+						path.PropertyChanged += new PropertyChangedEventHandler(this.HandleActiveDevicePropertyChanged);
+						path.PriorityChanged += new EventHandler(this.HandleActiveDevicePriorityChanged);
 					}
-				}
-			}
-			finally
-			{
-				if (lockTaken)
-				{
-					Monitor.Exit(device._activeDevices);
 				}
 			}
 			this._activeManagementDevice = device._activeManagementDevice;
@@ -844,26 +799,17 @@ namespace SolbeVo
 		internal SytarexOnlineDevice(SytarexOnlineDevice discoverableDevice, SytarexOnlineDevice activeDevice)
 		{
 			this._activeDevices = new Dictionary<CommunicationInterfaces, SytarexOnlineDevice.ActiveDeviceList>();
-			bool lockTaken = false;
-			try
+			lock (activeDevice._activeDevices)
 			{
-				Monitor.Enter(activeDevice._activeDevices, ref lockTaken);
-				foreach (CommunicationInterfaces current in activeDevice._activeDevices.Keys)
+				foreach (CommunicationInterfaces ifc in activeDevice._activeDevices.Keys)
 				{
-					this._activeDevices.Add(current, new SytarexOnlineDevice.ActiveDeviceList(activeDevice._activeDevices[current].PriorityComparer));
-					foreach (IActiveDevice current2 in activeDevice._activeDevices[current])
+					this._activeDevices.Add(ifc, new SytarexOnlineDevice.ActiveDeviceList(activeDevice._activeDevices[ifc].PriorityComparer));
+					foreach (IActiveDevice path in activeDevice._activeDevices[ifc])
 					{
-						this._activeDevices[current].Add(current2);
-						current2.PropertyChanged += new PropertyChangedEventHandler(this.HandleActiveDevicePropertyChanged);
-						current2.PriorityChanged += new EventHandler(this.HandleActiveDevicePriorityChanged);
+						this._activeDevices[ifc].Add(path);
+						path.PropertyChanged += new PropertyChangedEventHandler(this.HandleActiveDevicePropertyChanged);
+						path.PriorityChanged += new EventHandler(this.HandleActiveDevicePriorityChanged);
 					}
-				}
-			}
-			finally
-			{
-				if (lockTaken)
-				{
-					Monitor.Exit(activeDevice._activeDevices);
 				}
 			}
 			this._activeManagementDevice = activeDevice._activeManagementDevice;
@@ -909,13 +855,13 @@ namespace SolbeVo
 		/// </summary>
 		public static string GetMSFirmwareProtocolString(byte protocol1, byte protocol2)
 		{
-			string mSFirmwareProtocolName = SytarexOnlineDevice.GetMSFirmwareProtocolName((SytarexOnlineDevice.MSFirmwareIds)protocol1);
-			string mSFirmwareProtocolName2 = SytarexOnlineDevice.GetMSFirmwareProtocolName((SytarexOnlineDevice.MSFirmwareIds)protocol2);
-			if (protocol2 >= 50)
+			string protocol1Name = SytarexOnlineDevice.GetMSFirmwareProtocolName((SytarexOnlineDevice.MSFirmwareIds)protocol1);
+			string protocol2Name = SytarexOnlineDevice.GetMSFirmwareProtocolName((SytarexOnlineDevice.MSFirmwareIds)protocol2);
+			if (protocol2 >= (byte)SytarexOnlineDevice.MSFirmwareIds.MODBUS_BACNET_FIRMWARE)
 			{
-				return mSFirmwareProtocolName2;
+				return protocol2Name;
 			}
-			return string.Format("{0} - {1}", mSFirmwareProtocolName, mSFirmwareProtocolName2);
+			return string.Format("{0} - {1}", protocol1Name, protocol2Name);
 		}
 		/// <summary>
 		/// GS_FIRMWARE and GS_OTHER_FIRMWARE both read "Generic Serial". Any byte not in the enum,
@@ -923,8 +869,7 @@ namespace SolbeVo
 		/// </summary>
 		public static string GetMSFirmwareProtocolName(SytarexOnlineDevice.MSFirmwareIds firmware)
 		{
-			SytarexOnlineDevice.MSFirmwareIds mSFirmwareIds = firmware;
-			switch (mSFirmwareIds)
+			switch (firmware)
 			{
 			case SytarexOnlineDevice.MSFirmwareIds.MODBUS_FIRMWARE:
 				return "Modbus";
@@ -1013,41 +958,19 @@ namespace SolbeVo
 		/// </summary>
 		public static string GetFirmwareRevisionString(byte majorRev, byte minorRev, byte buildRev, byte customRev)
 		{
-			string result;
 			if (customRev == 0)
 			{
-				result = SolbeVo.SytarexOnlineDevice.GetFirmwareRevisionString(majorRev, minorRev, buildRev);
+				return GetFirmwareRevisionString(majorRev, minorRev, buildRev);
 			}
-			else
-			{
-				result = string.Format("V{0}.{1}{2:D2}.{3}", new object[]
-				{
-					majorRev,
-					minorRev,
-					buildRev,
-					customRev
-				});
-			}
-			return result;
+			return string.Format("V{0}.{1}{2:D2}.{3}", majorRev, minorRev, buildRev, customRev);
 		}
 		public static string GetDottedFirmwareRevisionString(byte majorRev, byte minorRev, byte buildRev, byte customRev)
 		{
-			string result;
 			if (customRev == 0)
 			{
-				result = SolbeVo.SytarexOnlineDevice.GetDottedFirmwareRevisionString(majorRev, minorRev, buildRev);
+				return GetDottedFirmwareRevisionString(majorRev, minorRev, buildRev);
 			}
-			else
-			{
-				result = string.Format("{0}.{1}.{2}.{3}", new object[]
-				{
-					majorRev,
-					minorRev,
-					buildRev,
-					customRev
-				});
-			}
-			return result;
+			return string.Format("{0}.{1}.{2}.{3}", majorRev, minorRev, buildRev, customRev);
 		}
 		/// <summary>
 		/// A ProductId of PRODUCT_ID_ANY (0) on this side matches any product. A 0 on the other
@@ -1055,7 +978,7 @@ namespace SolbeVo
 		/// </summary>
 		public bool IsMatchingDevice(SytarexOnlineDevice device)
 		{
-			return device != null && (this.ProductId == 0u || this.ProductId == device.ProductId);
+			return device != null && (this.ProductId == PRODUCT_ID_ANY || this.ProductId == device.ProductId);
 		}
 		/// <summary>
 		/// Only another SytarexOnlineDevice can match. ProductId must be equal and DeviceId equal
@@ -1090,20 +1013,11 @@ namespace SolbeVo
 		public IActiveDevice GetActiveDevice(CommunicationInterfaces ifc)
 		{
 			IActiveDevice result = null;
-			bool lockTaken = false;
-			try
+			lock (this._activeDevices)
 			{
-				Monitor.Enter(this._activeDevices, ref lockTaken);
 				if (this._activeDevices.ContainsKey(ifc) && this._activeDevices[ifc].Count > 0)
 				{
 					result = this._activeDevices[ifc][0];
-				}
-			}
-			finally
-			{
-				if (lockTaken)
-				{
-					Monitor.Exit(this._activeDevices);
 				}
 			}
 			return result;
@@ -1117,10 +1031,8 @@ namespace SolbeVo
 		internal void AddActiveDevice(SytarexOnlineDevice onlineDevice)
 		{
 			bool value = false;
-			bool lockTaken = false;
-			try
+			lock (this._activeDevices)
 			{
-				Monitor.Enter(this._activeDevices, ref lockTaken);
 				if (onlineDevice != null && onlineDevice._activeDevices.ContainsKey(onlineDevice.ActiveManagementInterface))
 				{
 					// This device's credentials are pushed into onlineDevice first, and through
@@ -1140,29 +1052,22 @@ namespace SolbeVo
 							this.PropertyChanged(this, new PropertyChangedEventArgs("IsOnline"));
 						}
 					}
-					foreach (IActiveDevice current in onlineDevice._activeDevices[onlineDevice.ActiveManagementInterface])
+					foreach (IActiveDevice path in onlineDevice._activeDevices[onlineDevice.ActiveManagementInterface])
 					{
-						this._activeDevices[onlineDevice.ActiveManagementInterface].Add(current);
-						current.PropertyChanged += new PropertyChangedEventHandler(this.HandleActiveDevicePropertyChanged);
-						current.PriorityChanged += new EventHandler(this.HandleActiveDevicePriorityChanged);
+						this._activeDevices[onlineDevice.ActiveManagementInterface].Add(path);
+						path.PropertyChanged += new PropertyChangedEventHandler(this.HandleActiveDevicePropertyChanged);
+						path.PriorityChanged += new EventHandler(this.HandleActiveDevicePriorityChanged);
 						// ActiveDeviceAdded handlers run with _activeDevices locked. Monitor is
 						// re-entrant, so calling back into this object on the same thread works. A
 						// handler that waits on another thread needing this lock will deadlock.
 						if (this.ActiveDeviceAdded != null)
 						{
-							this.ActiveDeviceAdded(this, new SytarexOnlineDevice.ActiveDeviceEventArgs(onlineDevice.ActiveManagementInterface, current));
+							this.ActiveDeviceAdded(this, new SytarexOnlineDevice.ActiveDeviceEventArgs(onlineDevice.ActiveManagementInterface, path));
 						}
 					}
 					// value is reused here to mean a merge happened, so interfaces are reselected
 					// after the lock is released.
 					value = true;
-				}
-			}
-			finally
-			{
-				if (lockTaken)
-				{
-					Monitor.Exit(this._activeDevices);
 				}
 			}
 			if (value)
@@ -1178,28 +1083,22 @@ namespace SolbeVo
 		/// </summary>
 		internal void RemoveActiveDevice(SytarexOnlineDevice onlineDevice)
 		{
-			bool flag = false;
-			bool lockTaken = false;
-			try
+			bool removed = false;
+			lock (this._activeDevices)
 			{
-				Monitor.Enter(this._activeDevices, ref lockTaken);
 				if (onlineDevice != null && onlineDevice._activeDevices.ContainsKey(onlineDevice.ActiveManagementInterface) && this._activeDevices.ContainsKey(onlineDevice.ActiveManagementInterface))
 				{
-					using (List<IActiveDevice>.Enumerator enumerator = onlineDevice._activeDevices[onlineDevice.ActiveManagementInterface].GetEnumerator())
+					foreach (IActiveDevice path in onlineDevice._activeDevices[onlineDevice.ActiveManagementInterface])
 					{
-						while (enumerator.MoveNext())
+						IActiveDevice storedPath = this._activeDevices[onlineDevice.ActiveManagementInterface].Find((IActiveDevice match) => match.IsSameDevice(path));
+						if (storedPath != null)
 						{
-							IActiveDevice activeDevice = enumerator.Current;
-							IActiveDevice activeDevice2 = this._activeDevices[onlineDevice.ActiveManagementInterface].Find((IActiveDevice match) => match.IsSameDevice(activeDevice));
-							if (activeDevice2 != null)
+							storedPath.PropertyChanged -= new PropertyChangedEventHandler(this.HandleActiveDevicePropertyChanged);
+							storedPath.PriorityChanged -= new EventHandler(this.HandleActiveDevicePriorityChanged);
+							this._activeDevices[onlineDevice.ActiveManagementInterface].Remove(storedPath);
+							if (this.ActiveDeviceRemoved != null)
 							{
-								activeDevice2.PropertyChanged -= new PropertyChangedEventHandler(this.HandleActiveDevicePropertyChanged);
-								activeDevice2.PriorityChanged -= new EventHandler(this.HandleActiveDevicePriorityChanged);
-								this._activeDevices[onlineDevice.ActiveManagementInterface].Remove(activeDevice2);
-								if (this.ActiveDeviceRemoved != null)
-								{
-									this.ActiveDeviceRemoved(this, new SytarexOnlineDevice.ActiveDeviceEventArgs(onlineDevice.ActiveManagementInterface, activeDevice2));
-								}
+								this.ActiveDeviceRemoved(this, new SytarexOnlineDevice.ActiveDeviceEventArgs(onlineDevice.ActiveManagementInterface, storedPath));
 							}
 						}
 					}
@@ -1215,17 +1114,10 @@ namespace SolbeVo
 							this.PropertyChanged(this, new PropertyChangedEventArgs("IsOnline"));
 						}
 					}
-					flag = true;
+					removed = true;
 				}
 			}
-			finally
-			{
-				if (lockTaken)
-				{
-					Monitor.Exit(this._activeDevices);
-				}
-			}
-			if (flag)
+			if (removed)
 			{
 				this.UpdateActiveInterfaces(false, SytarexOnlineDevice.DeviceInterfaceTypes.ALL_INTERFACES);
 			}
@@ -1242,10 +1134,8 @@ namespace SolbeVo
 		/// </summary>
 		private void UpdateActiveInterfaces(bool activeInterfaceChanged = false, SytarexOnlineDevice.DeviceInterfaceTypes interfacesToUpdate = SytarexOnlineDevice.DeviceInterfaceTypes.ALL_INTERFACES)
 		{
-			bool lockTaken = false;
-			try
+			lock (this._activeDevices)
 			{
-				Monitor.Enter(this._activeDevices, ref lockTaken);
 				if ((interfacesToUpdate & SytarexOnlineDevice.DeviceInterfaceTypes.MANAGEMENT_INTERFACE) != SytarexOnlineDevice.DeviceInterfaceTypes.NO_INTERFACE)
 				{
 					// NONE is re-appended if a caller removed it from the public priority list.
@@ -1255,65 +1145,61 @@ namespace SolbeVo
 					{
 						this.ManagementInterfacePriority.Add(CommunicationInterfaces.NONE);
 					}
-					bool flag = false;
+					bool laterCandidate = false;
 					// The handler is unhooked before the walk and rehooked after it on whichever
 					// object ends up installed. A replaced interface is left without this handler,
 					// and the installed one gets it once.
 					this.ManagementInterface.InterfaceUpdated -= new EventHandler(this.HandleInterfaceUpdated);
-					using (List<CommunicationInterfaces>.Enumerator enumerator = this.ManagementInterfacePriority.GetEnumerator())
+					foreach (CommunicationInterfaces candidate in this.ManagementInterfacePriority)
 					{
-						while (enumerator.MoveNext())
+						CommunicationInterfaces connectionInterface = SytarexDeviceDiscovery.GetConnectionInterface(candidate);
+						// The candidate's own bit is tested against the supported set. The
+						// connected-bit test and the path lookup use its connection interface
+						// from SytarexDeviceDiscovery.GetConnectionInterface.
+						if (candidate == CommunicationInterfaces.NONE || ((this.SupportedManagementInterfaces & candidate) != 0 && (this.ConnectedCommunicationInterfaces & connectionInterface) != 0 && this._activeDevices.ContainsKey(connectionInterface) && this._activeDevices[connectionInterface].Count > 0))
 						{
-							CommunicationInterfaces current = enumerator.Current;
-							CommunicationInterfaces connectionInterface = SytarexDeviceDiscovery.GetConnectionInterface(current);
-							// The candidate's own bit is tested against the supported set. The
-							// connected-bit test and the path lookup use its connection interface
-							// from SytarexDeviceDiscovery.GetConnectionInterface.
-							if (current == CommunicationInterfaces.NONE || ((this.SupportedManagementInterfaces & current) != 0 && (this.ConnectedCommunicationInterfaces & connectionInterface) != 0 && this._activeDevices.ContainsKey(connectionInterface) && this._activeDevices[connectionInterface].Count > 0))
+							// A new interface object is built only when the role's kind
+							// changes, or when this candidate's top path is not the current
+							// management path. Otherwise the installed object is kept and only
+							// its status is checked below.
+							if (this.ActiveManagementInterface != candidate || (candidate != CommunicationInterfaces.NONE && this._activeManagementDevice != this._activeDevices[connectionInterface][0]))
 							{
-								// A new interface object is built only when the role's kind
-								// changes, or when this candidate's top path is not the current
-								// management path. Otherwise the installed object is kept and only
-								// its status is checked below.
-								if (this.ActiveManagementInterface != current || (current != CommunicationInterfaces.NONE && this._activeManagementDevice != this._activeDevices[connectionInterface][0]))
+								BaseManagementInterface candidateInterface;
+								switch (candidate)
 								{
-									BaseDeviceInterface baseDeviceInterface;
-									switch (current)
-									{
-									case CommunicationInterfaces.CUSTOM:
-										baseDeviceInterface = CustomDeviceInterfaceCreator.CreateManagementInterface(this._activeDevices[connectionInterface][0], this.CustomInterfaceDllName);
-										break;
-									default:
-										baseDeviceInterface = new BaseManagementInterface(null);
-										break;
-									case CommunicationInterfaces.IDP:
-										baseDeviceInterface = new IdpManagementInterface(this._activeDevices[connectionInterface][0] as IdpDevice);
-										break;
-									case CommunicationInterfaces.SYTAREX_USB:
-										baseDeviceInterface = new SytarexUsbManagementInterface(this._activeDevices[connectionInterface][0] as SytarexUsbDevice);
-										break;
-									case CommunicationInterfaces.ATMEL_DFU:
-										baseDeviceInterface = new AtmelDfuManagementInterface(this._activeDevices[connectionInterface][0] as SytarexUsbDevice);
-										break;
-									}
-									// flag is false only for the first qualifying candidate, so
-									// that one is installed unconditionally. Later candidates must
-									// report ONLINE to take over.
-									if (!flag || baseDeviceInterface.GetConnectionStatus() == InterfaceConnectionStatus.ONLINE)
-									{
-										this.ManagementInterface = (baseDeviceInterface as BaseManagementInterface);
-										this.ActiveManagementInterface = current;
-										activeInterfaceChanged = true;
-									}
-								}
-								// An installed but offline interface lets the walk go on to
-								// lower-priority candidates.
-								if (this.ManagementInterface.GetConnectionStatus() == InterfaceConnectionStatus.ONLINE)
-								{
+								case CommunicationInterfaces.CUSTOM:
+									candidateInterface = CustomDeviceInterfaceCreator.CreateManagementInterface(this._activeDevices[connectionInterface][0], this.CustomInterfaceDllName);
+									break;
+								default:
+									candidateInterface = new BaseManagementInterface(null);
+									break;
+								case CommunicationInterfaces.IDP:
+									candidateInterface = new IdpManagementInterface(this._activeDevices[connectionInterface][0] as IdpDevice);
+									break;
+								case CommunicationInterfaces.SYTAREX_USB:
+									candidateInterface = new SytarexUsbManagementInterface(this._activeDevices[connectionInterface][0] as SytarexUsbDevice);
+									break;
+								case CommunicationInterfaces.ATMEL_DFU:
+									candidateInterface = new AtmelDfuManagementInterface(this._activeDevices[connectionInterface][0] as SytarexUsbDevice);
 									break;
 								}
-								flag = true;
+								// laterCandidate is false only for the first qualifying candidate, so
+								// that one is installed unconditionally. Later candidates must
+								// report ONLINE to take over.
+								if (!laterCandidate || candidateInterface.GetConnectionStatus() == InterfaceConnectionStatus.ONLINE)
+								{
+									this.ManagementInterface = candidateInterface;
+									this.ActiveManagementInterface = candidate;
+									activeInterfaceChanged = true;
+								}
 							}
+							// An installed but offline interface lets the walk go on to
+							// lower-priority candidates.
+							if (this.ManagementInterface.GetConnectionStatus() == InterfaceConnectionStatus.ONLINE)
+							{
+								break;
+							}
+							laterCandidate = true;
 						}
 					}
 					this.ManagementInterface.InterfaceUpdated += new EventHandler(this.HandleInterfaceUpdated);
@@ -1324,54 +1210,50 @@ namespace SolbeVo
 					{
 						this.DataInterfacePriority.Add(CommunicationInterfaces.NONE);
 					}
-					bool flag2 = false;
+					bool laterCandidate = false;
 					this.DataInterface.InterfaceUpdated -= new EventHandler(this.HandleInterfaceUpdated);
-					using (List<CommunicationInterfaces>.Enumerator enumerator2 = this.DataInterfacePriority.GetEnumerator())
+					foreach (CommunicationInterfaces candidate in this.DataInterfacePriority)
 					{
-						while (enumerator2.MoveNext())
+						CommunicationInterfaces connectionInterface = SytarexDeviceDiscovery.GetConnectionInterface(candidate);
+						if (candidate == CommunicationInterfaces.NONE || ((this.SupportedDataInterfaces & candidate) != 0 && (this.ConnectedCommunicationInterfaces & connectionInterface) != 0 && this._activeDevices.ContainsKey(connectionInterface) && this._activeDevices[connectionInterface].Count > 0))
 						{
-							CommunicationInterfaces current2 = enumerator2.Current;
-							CommunicationInterfaces connectionInterface2 = SytarexDeviceDiscovery.GetConnectionInterface(current2);
-							if (current2 == CommunicationInterfaces.NONE || ((this.SupportedDataInterfaces & current2) != 0 && (this.ConnectedCommunicationInterfaces & connectionInterface2) != 0 && this._activeDevices.ContainsKey(connectionInterface2) && this._activeDevices[connectionInterface2].Count > 0))
+							if (this.ActiveDataInterface != candidate || (candidate != CommunicationInterfaces.NONE && this._activeManagementDevice != this._activeDevices[connectionInterface][0]))
 							{
-								if (this.ActiveDataInterface != current2 || (current2 != CommunicationInterfaces.NONE && this._activeManagementDevice != this._activeDevices[connectionInterface2][0]))
+								BaseDataInterface candidateInterface;
+								switch (candidate)
 								{
-									BaseDeviceInterface baseDeviceInterface2;
-									switch (current2)
+								case CommunicationInterfaces.IDP:
+									candidateInterface = new IdpDataInterface(this._activeDevices[connectionInterface][0] as IdpDevice);
+									break;
+								case CommunicationInterfaces.SYTAREX_USB:
+									candidateInterface = new SytarexUsbDataInterface(this._activeDevices[connectionInterface][0] as SytarexUsbDevice);
+									break;
+								case CommunicationInterfaces.XTPRO:
+									candidateInterface = new XTProDataInterface(this._activeDevices[connectionInterface][0] as IdpDevice);
+									break;
+								default:
+									if (candidate == CommunicationInterfaces.CUSTOM)
 									{
-									case CommunicationInterfaces.IDP:
-										baseDeviceInterface2 = new IdpDataInterface(this._activeDevices[connectionInterface2][0] as IdpDevice);
-										break;
-									case CommunicationInterfaces.SYTAREX_USB:
-										baseDeviceInterface2 = new SytarexUsbDataInterface(this._activeDevices[connectionInterface2][0] as SytarexUsbDevice);
-										break;
-									case CommunicationInterfaces.XTPRO:
-										baseDeviceInterface2 = new XTProDataInterface(this._activeDevices[connectionInterface2][0] as IdpDevice);
-										break;
-									default:
-										if (current2 == CommunicationInterfaces.CUSTOM)
-										{
-											baseDeviceInterface2 = CustomDeviceInterfaceCreator.CreateDataInterface(this._activeDevices[connectionInterface2][0], this.CustomInterfaceDllName);
-										}
-										else
-										{
-											baseDeviceInterface2 = new BaseDataInterface(null);
-										}
-										break;
+										candidateInterface = CustomDeviceInterfaceCreator.CreateDataInterface(this._activeDevices[connectionInterface][0], this.CustomInterfaceDllName);
 									}
-									if (!flag2 || baseDeviceInterface2.GetConnectionStatus() == InterfaceConnectionStatus.ONLINE)
+									else
 									{
-										this.DataInterface = (baseDeviceInterface2 as BaseDataInterface);
-										this.ActiveDataInterface = current2;
-										activeInterfaceChanged = true;
+										candidateInterface = new BaseDataInterface(null);
 									}
-								}
-								if (this.DataInterface.GetConnectionStatus() == InterfaceConnectionStatus.ONLINE)
-								{
 									break;
 								}
-								flag2 = true;
+								if (!laterCandidate || candidateInterface.GetConnectionStatus() == InterfaceConnectionStatus.ONLINE)
+								{
+									this.DataInterface = candidateInterface;
+									this.ActiveDataInterface = candidate;
+									activeInterfaceChanged = true;
+								}
 							}
+							if (this.DataInterface.GetConnectionStatus() == InterfaceConnectionStatus.ONLINE)
+							{
+								break;
+							}
+							laterCandidate = true;
 						}
 					}
 					this.DataInterface.InterfaceUpdated += new EventHandler(this.HandleInterfaceUpdated);
@@ -1382,58 +1264,54 @@ namespace SolbeVo
 					{
 						this.ConfigurationInterfacePriority.Add(CommunicationInterfaces.NONE);
 					}
-					bool flag3 = false;
+					bool laterCandidate = false;
 					this.ConfigurationInterface.InterfaceUpdated -= new EventHandler(this.HandleInterfaceUpdated);
-					using (List<CommunicationInterfaces>.Enumerator enumerator3 = this.ConfigurationInterfacePriority.GetEnumerator())
+					foreach (CommunicationInterfaces candidate in this.ConfigurationInterfacePriority)
 					{
-						while (enumerator3.MoveNext())
+						CommunicationInterfaces connectionInterface = SytarexDeviceDiscovery.GetConnectionInterface(candidate);
+						if (candidate == CommunicationInterfaces.NONE || ((this.SupportedConfigurationInterfaces & candidate) != 0 && (this.ConnectedCommunicationInterfaces & connectionInterface) != 0 && this._activeDevices.ContainsKey(connectionInterface) && this._activeDevices[connectionInterface].Count > 0))
 						{
-							CommunicationInterfaces current3 = enumerator3.Current;
-							CommunicationInterfaces connectionInterface3 = SytarexDeviceDiscovery.GetConnectionInterface(current3);
-							if (current3 == CommunicationInterfaces.NONE || ((this.SupportedConfigurationInterfaces & current3) != 0 && (this.ConnectedCommunicationInterfaces & connectionInterface3) != 0 && this._activeDevices.ContainsKey(connectionInterface3) && this._activeDevices[connectionInterface3].Count > 0))
+							if (this.ActiveConfigurationInterface != candidate || (candidate != CommunicationInterfaces.NONE && this._activeManagementDevice != this._activeDevices[connectionInterface][0]))
 							{
-								if (this.ActiveConfigurationInterface != current3 || (current3 != CommunicationInterfaces.NONE && this._activeManagementDevice != this._activeDevices[connectionInterface3][0]))
+								BaseConfigurationInterface candidateInterface;
+								switch (candidate)
 								{
-									BaseDeviceInterface baseDeviceInterface3;
-									switch (current3)
+								case CommunicationInterfaces.SYTAREX_USB:
+									candidateInterface = new SytarexUsbConfigurationInterface(this._activeDevices[connectionInterface][0] as SytarexUsbDevice);
+									break;
+								case CommunicationInterfaces.IDP:
+									candidateInterface = new IdpConfigurationInterface(this._activeDevices[connectionInterface][0] as IdpDevice);
+									break;
+								case CommunicationInterfaces.USB_MASS_STORAGE:
+									candidateInterface = new UsbMassStorageConfigurationInterface(this._activeDevices[connectionInterface][0] as SytarexUsbDevice);
+									break;
+								default:
+									if (candidate == CommunicationInterfaces.FTP)
 									{
-									case CommunicationInterfaces.SYTAREX_USB:
-										baseDeviceInterface3 = new SytarexUsbConfigurationInterface(this._activeDevices[connectionInterface3][0] as SytarexUsbDevice);
-										break;
-									case CommunicationInterfaces.IDP:
-										baseDeviceInterface3 = new IdpConfigurationInterface(this._activeDevices[connectionInterface3][0] as IdpDevice);
-										break;
-									case CommunicationInterfaces.USB_MASS_STORAGE:
-										baseDeviceInterface3 = new UsbMassStorageConfigurationInterface(this._activeDevices[connectionInterface3][0] as SytarexUsbDevice);
-										break;
-									default:
-										if (current3 == CommunicationInterfaces.FTP)
-										{
-											baseDeviceInterface3 = new FtpConfigurationInterface(this._activeDevices[connectionInterface3][0] as IdpDevice);
-										}
-										else if (current3 == CommunicationInterfaces.CUSTOM)
-										{
-											baseDeviceInterface3 = CustomDeviceInterfaceCreator.CreateConfigurationInterface(this._activeDevices[connectionInterface3][0], this.CustomInterfaceDllName);
-										}
-										else
-										{
-											baseDeviceInterface3 = new BaseConfigurationInterface(null);
-										}
-										break;
+										candidateInterface = new FtpConfigurationInterface(this._activeDevices[connectionInterface][0] as IdpDevice);
 									}
-									if (!flag3 || baseDeviceInterface3.GetConnectionStatus() == InterfaceConnectionStatus.ONLINE)
+									else if (candidate == CommunicationInterfaces.CUSTOM)
 									{
-										this.ConfigurationInterface = (baseDeviceInterface3 as BaseConfigurationInterface);
-										this.ActiveConfigurationInterface = current3;
-										activeInterfaceChanged = true;
+										candidateInterface = CustomDeviceInterfaceCreator.CreateConfigurationInterface(this._activeDevices[connectionInterface][0], this.CustomInterfaceDllName);
 									}
-								}
-								if (this.ConfigurationInterface.GetConnectionStatus() == InterfaceConnectionStatus.ONLINE)
-								{
+									else
+									{
+										candidateInterface = new BaseConfigurationInterface(null);
+									}
 									break;
 								}
-								flag3 = true;
+								if (!laterCandidate || candidateInterface.GetConnectionStatus() == InterfaceConnectionStatus.ONLINE)
+								{
+									this.ConfigurationInterface = candidateInterface;
+									this.ActiveConfigurationInterface = candidate;
+									activeInterfaceChanged = true;
+								}
 							}
+							if (this.ConfigurationInterface.GetConnectionStatus() == InterfaceConnectionStatus.ONLINE)
+							{
+								break;
+							}
+							laterCandidate = true;
 						}
 					}
 					this.ConfigurationInterface.InterfaceUpdated += new EventHandler(this.HandleInterfaceUpdated);
@@ -1444,61 +1322,57 @@ namespace SolbeVo
 					{
 						this.FirmwareInterfacePriority.Add(CommunicationInterfaces.NONE);
 					}
-					bool flag4 = false;
+					bool laterCandidate = false;
 					this.FirmwareInterface.InterfaceUpdated -= new EventHandler(this.HandleInterfaceUpdated);
-					using (List<CommunicationInterfaces>.Enumerator enumerator4 = this.FirmwareInterfacePriority.GetEnumerator())
+					foreach (CommunicationInterfaces candidate in this.FirmwareInterfacePriority)
 					{
-						while (enumerator4.MoveNext())
+						CommunicationInterfaces connectionInterface = SytarexDeviceDiscovery.GetConnectionInterface(candidate);
+						if (candidate == CommunicationInterfaces.NONE || ((this.SupportedFirmwareInterfaces & candidate) != 0 && (this.ConnectedCommunicationInterfaces & connectionInterface) != 0 && this._activeDevices.ContainsKey(connectionInterface) && this._activeDevices[connectionInterface].Count > 0))
 						{
-							CommunicationInterfaces current4 = enumerator4.Current;
-							CommunicationInterfaces connectionInterface4 = SytarexDeviceDiscovery.GetConnectionInterface(current4);
-							if (current4 == CommunicationInterfaces.NONE || ((this.SupportedFirmwareInterfaces & current4) != 0 && (this.ConnectedCommunicationInterfaces & connectionInterface4) != 0 && this._activeDevices.ContainsKey(connectionInterface4) && this._activeDevices[connectionInterface4].Count > 0))
+							if (this.ActiveFirmwareInterface != candidate || (candidate != CommunicationInterfaces.NONE && this._activeManagementDevice != this._activeDevices[connectionInterface][0]))
 							{
-								if (this.ActiveFirmwareInterface != current4 || (current4 != CommunicationInterfaces.NONE && this._activeManagementDevice != this._activeDevices[connectionInterface4][0]))
+								BaseFirmwareInterface candidateInterface;
+								switch (candidate)
 								{
-									BaseDeviceInterface baseDeviceInterface4;
-									switch (current4)
+								case CommunicationInterfaces.IDP:
+									candidateInterface = new IdpFirmwareInterface(this._activeDevices[connectionInterface][0] as IdpDevice);
+									break;
+								case CommunicationInterfaces.SYTAREX_USB:
+									candidateInterface = new SytarexUsbFirmwareInterface(this._activeDevices[connectionInterface][0] as SytarexUsbDevice);
+									break;
+								case CommunicationInterfaces.USB_MASS_STORAGE:
+									candidateInterface = new UsbMassStorageFirmwareInterface(this._activeDevices[connectionInterface][0] as SytarexUsbDevice);
+									break;
+								case CommunicationInterfaces.ATMEL_DFU:
+									candidateInterface = new AtmelDfuFirmwareInterface(this._activeDevices[connectionInterface][0] as SytarexUsbDevice);
+									break;
+								default:
+									if (candidate == CommunicationInterfaces.FTP)
 									{
-									case CommunicationInterfaces.IDP:
-										baseDeviceInterface4 = new IdpFirmwareInterface(this._activeDevices[connectionInterface4][0] as IdpDevice);
-										break;
-									case CommunicationInterfaces.SYTAREX_USB:
-										baseDeviceInterface4 = new SytarexUsbFirmwareInterface(this._activeDevices[connectionInterface4][0] as SytarexUsbDevice);
-										break;
-									case CommunicationInterfaces.USB_MASS_STORAGE:
-										baseDeviceInterface4 = new UsbMassStorageFirmwareInterface(this._activeDevices[connectionInterface4][0] as SytarexUsbDevice);
-										break;
-									case CommunicationInterfaces.ATMEL_DFU:
-										baseDeviceInterface4 = new AtmelDfuFirmwareInterface(this._activeDevices[connectionInterface4][0] as SytarexUsbDevice);
-										break;
-									default:
-										if (current4 == CommunicationInterfaces.FTP)
-										{
-											baseDeviceInterface4 = new FtpFirmwareInterface(this._activeDevices[connectionInterface4][0] as IdpDevice);
-										}
-										else if (current4 == CommunicationInterfaces.CUSTOM)
-										{
-											baseDeviceInterface4 = CustomDeviceInterfaceCreator.CreateFirmwareInterface(this._activeDevices[connectionInterface4][0], this.CustomInterfaceDllName);
-										}
-										else
-										{
-											baseDeviceInterface4 = new BaseFirmwareInterface(null);
-										}
-										break;
+										candidateInterface = new FtpFirmwareInterface(this._activeDevices[connectionInterface][0] as IdpDevice);
 									}
-									if (!flag4 || baseDeviceInterface4.GetConnectionStatus() == InterfaceConnectionStatus.ONLINE)
+									else if (candidate == CommunicationInterfaces.CUSTOM)
 									{
-										this.FirmwareInterface = (baseDeviceInterface4 as BaseFirmwareInterface);
-										this.ActiveFirmwareInterface = current4;
-										activeInterfaceChanged = true;
+										candidateInterface = CustomDeviceInterfaceCreator.CreateFirmwareInterface(this._activeDevices[connectionInterface][0], this.CustomInterfaceDllName);
 									}
-								}
-								if (this.FirmwareInterface.GetConnectionStatus() == InterfaceConnectionStatus.ONLINE)
-								{
+									else
+									{
+										candidateInterface = new BaseFirmwareInterface(null);
+									}
 									break;
 								}
-								flag4 = true;
+								if (!laterCandidate || candidateInterface.GetConnectionStatus() == InterfaceConnectionStatus.ONLINE)
+								{
+									this.FirmwareInterface = candidateInterface;
+									this.ActiveFirmwareInterface = candidate;
+									activeInterfaceChanged = true;
+								}
 							}
+							if (this.FirmwareInterface.GetConnectionStatus() == InterfaceConnectionStatus.ONLINE)
+							{
+								break;
+							}
+							laterCandidate = true;
 						}
 					}
 					this.FirmwareInterface.InterfaceUpdated += new EventHandler(this.HandleInterfaceUpdated);
@@ -1530,13 +1404,6 @@ namespace SolbeVo
 					}
 				}
 			}
-			finally
-			{
-				if (lockTaken)
-				{
-					Monitor.Exit(this._activeDevices);
-				}
-			}
 			// This is raised after the lock is released, so these handlers do not run while
 			// _activeDevices is held.
 			if (activeInterfaceChanged && this.ActiveInterfacesUpdated != null)
@@ -1565,11 +1432,9 @@ namespace SolbeVo
 		private void HandleActiveDevicePriorityChanged(object sender, EventArgs e)
 		{
 			IActiveDevice activeDevice = sender as IActiveDevice;
-			bool flag = false;
-			bool lockTaken = false;
-			try
+			bool resorted = false;
+			lock (this._activeDevices)
 			{
-				Monitor.Enter(this._activeDevices, ref lockTaken);
 				if (activeDevice != null)
 				{
 					if (activeDevice == this._activeManagementDevice && this.PriorityChanged != null)
@@ -1578,27 +1443,20 @@ namespace SolbeVo
 					}
 					if (this._activeDevices != null && this._activeDevices.Count > 0)
 					{
-						foreach (SytarexOnlineDevice.ActiveDeviceList current in this._activeDevices.Values)
+						foreach (SytarexOnlineDevice.ActiveDeviceList paths in this._activeDevices.Values)
 						{
-							if (current != null && current.Count > 1 && current.Contains(activeDevice))
+							if (paths != null && paths.Count > 1 && paths.Contains(activeDevice))
 							{
-								current.Sort();
-								flag = true;
+								paths.Sort();
+								resorted = true;
 								break;
 							}
 						}
-						if (flag)
+						if (resorted)
 						{
 							this.UpdateActiveInterfaces(false, SytarexOnlineDevice.DeviceInterfaceTypes.ALL_INTERFACES);
 						}
 					}
-				}
-			}
-			finally
-			{
-				if (lockTaken)
-				{
-					Monitor.Exit(this._activeDevices);
 				}
 			}
 		}
