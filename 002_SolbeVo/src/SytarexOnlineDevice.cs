@@ -98,7 +98,7 @@ namespace SolbeVo
 			{
 				PriorityComparer = priorityComparer;
 			}
-			public ActiveDeviceList(SolbeVo.SytarexOnlineDevice.ActiveDeviceList collection) : base(collection)
+			public ActiveDeviceList(ActiveDeviceList collection) : base(collection)
 			{
 				PriorityComparer = collection.PriorityComparer;
 			}

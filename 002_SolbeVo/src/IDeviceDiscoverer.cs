@@ -61,25 +61,24 @@ namespace SolbeVo
 namespace SolbeVo.Device_Discoverers
 {
 	/// <summary>
-	/// §IDeviceDiscoverer§ defines functionality to discover remote and locally 
+	/// IDeviceDiscoverer defines functionality to discover remote and locally 
 	/// connected devices.
 	/// </summary>
 	public interface IDeviceDiscoverer
 	{
 		/// <summary>
-		/// §DeviceAttached§ event signals when device becomes available through 
+		/// DeviceAttached event signals when device becomes available through 
 		/// this actuator.
 		/// </summary>
 		event SytarexDeviceDiscoveryEventHandler DeviceAttached;
 		/// <summary>
-		/// §DeviceDetached§ event signals when previously attached device becomes 
+		/// DeviceDetached event signals when previously attached device becomes 
 		/// unreachable through this actuator.
 		/// </summary>
 		event SytarexDeviceDiscoveryEventHandler DeviceDetached;
 
 		/// <summary>
 		/// Lists device commandset interfaces supported by this actuator.
-		/// ¦ModemInterfaces¦
 		/// </summary>
 		CommunicationInterfaces DiscoveryInterfaces { get; }
 
