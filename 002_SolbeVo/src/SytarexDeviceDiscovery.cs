@@ -57,27 +57,27 @@ namespace SolbeVo
                     _registeredDevices.ContainsKey(0u))
                 {
                     _registeredDevices[0u] = new SytarexOnlineDevice(
-                        (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedManagementInterfaces |
-                            (uint)device.SupportedManagementInterfaces),
-                        (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedDataInterfaces |
-                            (uint)device.SupportedDataInterfaces),
-                        (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedConfigurationInterfaces |
-                            (uint)device.SupportedConfigurationInterfaces),
-                        (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedFirmwareInterfaces |
-                            (uint)device.SupportedFirmwareInterfaces),
+                        _registeredDevices[0u].SupportedManagementInterfaces |
+                            device.SupportedManagementInterfaces,
+                        _registeredDevices[0u].SupportedDataInterfaces |
+                            device.SupportedDataInterfaces,
+                        _registeredDevices[0u].SupportedConfigurationInterfaces |
+                            device.SupportedConfigurationInterfaces,
+                        _registeredDevices[0u].SupportedFirmwareInterfaces |
+                            device.SupportedFirmwareInterfaces,
                         string.IsNullOrEmpty(device.CustomInterfaceDllName) ? _registeredDevices[0u].CustomInterfaceDllName : device.CustomInterfaceDllName);
                 }
                 else if (_registeredDevices.ContainsKey(device.ProductId))
                 {
                     _registeredDevices[device.ProductId] = new SytarexOnlineDevice(
-                        (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedManagementInterfaces |
-                            (uint)device.SupportedManagementInterfaces),
-                        (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedDataInterfaces |
-                            (uint)device.SupportedDataInterfaces),
-                        (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedConfigurationInterfaces |
-                            (uint)device.SupportedConfigurationInterfaces),
-                        (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedFirmwareInterfaces |
-                            (uint)device.SupportedFirmwareInterfaces),
+                        _registeredDevices[device.ProductId].SupportedManagementInterfaces |
+                            device.SupportedManagementInterfaces,
+                        _registeredDevices[device.ProductId].SupportedDataInterfaces |
+                            device.SupportedDataInterfaces,
+                        _registeredDevices[device.ProductId].SupportedConfigurationInterfaces |
+                            device.SupportedConfigurationInterfaces,
+                        _registeredDevices[device.ProductId].SupportedFirmwareInterfaces |
+                            device.SupportedFirmwareInterfaces,
                         string.IsNullOrEmpty(device.CustomInterfaceDllName) ? _registeredDevices[device.ProductId].CustomInterfaceDllName : device.CustomInterfaceDllName);
                 }
                 else
@@ -159,10 +159,10 @@ namespace SolbeVo
                      _registeredDevices[0u].SupportedFirmwareInterfaces != device.SupportedFirmwareInterfaces))
                 {
                     _registeredDevices[0u] = new SytarexOnlineDevice(
-                        (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedManagementInterfaces & ~(uint)device.SupportedManagementInterfaces),
-                        (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedDataInterfaces & ~(uint)device.SupportedDataInterfaces),
-                        (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedConfigurationInterfaces & ~(uint)device.SupportedConfigurationInterfaces),
-                        (CommunicationInterfaces)((uint)_registeredDevices[0u].SupportedFirmwareInterfaces & ~(uint)device.SupportedFirmwareInterfaces),
+                        _registeredDevices[0u].SupportedManagementInterfaces & ~device.SupportedManagementInterfaces,
+                        _registeredDevices[0u].SupportedDataInterfaces & ~device.SupportedDataInterfaces,
+                        _registeredDevices[0u].SupportedConfigurationInterfaces & ~device.SupportedConfigurationInterfaces,
+                        _registeredDevices[0u].SupportedFirmwareInterfaces & ~device.SupportedFirmwareInterfaces,
                         string.IsNullOrEmpty(device.CustomInterfaceDllName) ? _registeredDevices[0u].CustomInterfaceDllName : null);
                 }
                 else if (_registeredDevices.ContainsKey(device.ProductId) &&
@@ -172,10 +172,10 @@ namespace SolbeVo
                      _registeredDevices[device.ProductId].SupportedFirmwareInterfaces != device.SupportedFirmwareInterfaces))
                 {
                     _registeredDevices[device.ProductId] = new SytarexOnlineDevice(
-                        (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedManagementInterfaces & ~(uint)device.SupportedManagementInterfaces),
-                        (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedDataInterfaces & ~(uint)device.SupportedDataInterfaces),
-                        (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedConfigurationInterfaces & ~(uint)device.SupportedConfigurationInterfaces),
-                        (CommunicationInterfaces)((uint)_registeredDevices[device.ProductId].SupportedFirmwareInterfaces & ~(uint)device.SupportedFirmwareInterfaces),
+                        _registeredDevices[device.ProductId].SupportedManagementInterfaces & ~device.SupportedManagementInterfaces,
+                        _registeredDevices[device.ProductId].SupportedDataInterfaces & ~device.SupportedDataInterfaces,
+                        _registeredDevices[device.ProductId].SupportedConfigurationInterfaces & ~device.SupportedConfigurationInterfaces,
+                        _registeredDevices[device.ProductId].SupportedFirmwareInterfaces & ~device.SupportedFirmwareInterfaces,
                         string.IsNullOrEmpty(device.CustomInterfaceDllName) ? _registeredDevices[device.ProductId].CustomInterfaceDllName : null);
                 }
                 else
@@ -197,7 +197,7 @@ namespace SolbeVo
                            (attachedDevice.ConnectedCommunicationInterfaces & activeInterface) != CommunicationInterfaces.NONE &&
                            !_registeredDevices.ContainsKey(attachedDevice.ProductId) &&
                            (!_registeredDevices.ContainsKey(0u) ||
-                            ((~(uint)_registeredDevices[0u].SupportedManagementInterfaces & (uint)activeInterface) != 0)))
+                            ((~_registeredDevices[0u].SupportedManagementInterfaces & activeInterface) != CommunicationInterfaces.NONE)))
                         {
                             devicesDetached.Add(new SytarexOnlineDevice(attachedDevice.GetActiveDevice(activeInterface), activeInterface, attachedDevice.CustomInterfaceDllName));
                         }
@@ -220,7 +220,7 @@ namespace SolbeVo
                 bool needed = false;
                 foreach (SytarexOnlineDevice registeredProduct in _registeredDevices.Values)
                 {
-                    if ((discoverer.DiscoveryInterfaces & registeredProduct.SupportedManagementInterfaces) != 0)
+                    if ((discoverer.DiscoveryInterfaces & registeredProduct.SupportedManagementInterfaces) != CommunicationInterfaces.NONE)
                     {
                         needed = true;
                         break;
