@@ -368,7 +368,7 @@ namespace SolbeVo
             if (e != null && e.Device != null)
             {
                 _eventSyncQueue.Enqueue(Thread.CurrentThread.ManagedThreadId);
-                int value;
+                int headThreadId;
                 SytarexOnlineDevice onlineDevice;
                 bool attachEvent = false, addActiveInterface = false;
                 try
@@ -379,7 +379,7 @@ namespace SolbeVo
                         // until its own ID is at the head of the queue, so attach and detach events
                         // are processed one at a time and in arrival order. The same thread ID can be
                         // queued more than once if a handler re-enters on that thread.
-                        while (!_eventSyncQueue.TryPeek(out value) || value != Thread.CurrentThread.ManagedThreadId)
+                        while (!_eventSyncQueue.TryPeek(out headThreadId) || headThreadId != Thread.CurrentThread.ManagedThreadId)
                         {
                             Monitor.Wait(_eventSyncLock);
                         }
@@ -446,12 +446,12 @@ namespace SolbeVo
                     // waiter so the next thread in line can check whether it is at the head.
                     lock (_eventSyncLock)
                     {
-                        while (!_eventSyncQueue.TryPeek(out value) || value != Thread.CurrentThread.ManagedThreadId)
+                        while (!_eventSyncQueue.TryPeek(out headThreadId) || headThreadId != Thread.CurrentThread.ManagedThreadId)
                         {
                             Monitor.Wait(_eventSyncLock);
                         }
 
-                        _eventSyncQueue.TryDequeue(out value);
+                        _eventSyncQueue.TryDequeue(out headThreadId);
                         Monitor.PulseAll(_eventSyncLock);
                     }
                 }
@@ -463,14 +463,14 @@ namespace SolbeVo
             if (e != null && e.Device != null)
             {
                 _eventSyncQueue.Enqueue(Thread.CurrentThread.ManagedThreadId);
-                int value;
+                int headThreadId;
                 SytarexOnlineDevice onlineDevice;
                 bool detachEvent = false;
                 try
                 {
                     lock (_eventSyncLock)
                     {
-                        while (!_eventSyncQueue.TryPeek(out value) || value != Thread.CurrentThread.ManagedThreadId)
+                        while (!_eventSyncQueue.TryPeek(out headThreadId) || headThreadId != Thread.CurrentThread.ManagedThreadId)
                         {
                             Monitor.Wait(_eventSyncLock);
                         }
@@ -485,7 +485,7 @@ namespace SolbeVo
                             // The first detach seen after a reset is issued records which management
                             // interface went down. The matching re-attach and detach logic later
                             // compares against this recorded value.
-                            if (onlineDevice.ResetIssued && onlineDevice.ActiveManagementInterface.Equals(e.Device.ActiveManagementInterface) && !_activeResettingInterfaces.TryGetValue(onlineDevice, out Enum temp))
+                            if (onlineDevice.ResetIssued && onlineDevice.ActiveManagementInterface.Equals(e.Device.ActiveManagementInterface) && !_activeResettingInterfaces.TryGetValue(onlineDevice, out Enum activeResetInterface))
                             {
                                 _activeResettingInterfaces.Add(onlineDevice, onlineDevice.ActiveManagementInterface);
                             }
@@ -496,7 +496,7 @@ namespace SolbeVo
                             {
                                 if (((_registeredDevices.ContainsKey(0u) && (_registeredDevices[0u].SupportedManagementInterfaces & e.Device.ActiveManagementInterface) != CommunicationInterfaces.NONE) ||
                                     (_registeredDevices.ContainsKey(e.Device.ProductId) && (_registeredDevices[e.Device.ProductId].SupportedManagementInterfaces & e.Device.ActiveManagementInterface) != CommunicationInterfaces.NONE)) &&
-                                    (!onlineDevice.ResetIssued || !_activeResettingInterfaces.TryGetValue(onlineDevice, out temp) || temp.Equals(e.Device.ActiveManagementInterface)))
+                                    (!onlineDevice.ResetIssued || !_activeResettingInterfaces.TryGetValue(onlineDevice, out activeResetInterface) || activeResetInterface.Equals(e.Device.ActiveManagementInterface)))
                                 {
                                     detachEvent = true;
                                 }
@@ -509,7 +509,7 @@ namespace SolbeVo
                                 _activeResettingInterfaces.Remove(onlineDevice);
                                 onlineDevice.ResetIssued = false;
                             }
-                            else if (onlineDevice.ResetIssued && _activeResettingInterfaces.TryGetValue(onlineDevice, out temp) && temp.Equals(e.Device.ActiveManagementInterface))
+                            else if (onlineDevice.ResetIssued && _activeResettingInterfaces.TryGetValue(onlineDevice, out activeResetInterface) && activeResetInterface.Equals(e.Device.ActiveManagementInterface))
                             {
                                 detachEvent = true;
                             }
@@ -526,12 +526,12 @@ namespace SolbeVo
                     // Dequeued also when a subscriber throws, so other handlers do not wait forever.
                     lock (_eventSyncLock)
                     {
-                        while (!_eventSyncQueue.TryPeek(out value) || value != Thread.CurrentThread.ManagedThreadId)
+                        while (!_eventSyncQueue.TryPeek(out headThreadId) || headThreadId != Thread.CurrentThread.ManagedThreadId)
                         {
                             Monitor.Wait(_eventSyncLock);
                         }
 
-                        _eventSyncQueue.TryDequeue(out value);
+                        _eventSyncQueue.TryDequeue(out headThreadId);
                         Monitor.PulseAll(_eventSyncLock);
                     }
                 }
