@@ -430,7 +430,7 @@ namespace SolbeVo
 
                     if (addActiveInterface && onlineDevice != null)
                     {
-                        ((SytarexOnlineDevice)onlineDevice).AddActiveDevice(e.Device);
+                        onlineDevice.AddActiveDevice(e.Device);
                     }
 
                     if (attachEvent && onlineDevice != null && DeviceAttached != null)
