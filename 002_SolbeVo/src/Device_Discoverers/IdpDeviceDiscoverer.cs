@@ -656,7 +656,7 @@ namespace SolbeVo.Device_Discoverers
                         // the default one.
                         if (remote.Key.UsesNAT)
                         {
-                            SendRemoteDiscoverRequest(remote.Value, remote.Key.IpAddress, IdpOptionType.IDP_OPTION_TYPE_DEV_INFO, (int)remote.Key.ManagementPort);
+                            SendRemoteDiscoverRequest(remote.Value, remote.Key.IpAddress, IdpOptionType.IDP_OPTION_TYPE_DEV_INFO, remote.Key.ManagementPort);
                         }
                         else
                         {
