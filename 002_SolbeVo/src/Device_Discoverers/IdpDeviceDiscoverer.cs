@@ -238,11 +238,10 @@ namespace SolbeVo.Device_Discoverers
                         unreachableStopwatch.Restart();
                     }
 
-                    DateTime currentTime = DateTime.Now;
                     // Ticks are 100 ns units, so dividing by 10,000,000 gives whole seconds; a
                     // device recorded at second 1000 is dropped from unknownDevices once
                     // currentSeconds reaches 1060.
-                    currentSeconds = currentTime.Ticks / 10000000L;
+                    currentSeconds = DateTime.Now.Ticks / 10000000L;
                     // Removal is deferred to a second loop because a Dictionary cannot be changed
                     // while it is being enumerated.
                     devicesToCleanUp = new List<SytarexOnlineDevice>();
