@@ -241,7 +241,7 @@ namespace SolbeVo.Device_Discoverers
                     // Ticks are 100 ns units, so dividing by 10,000,000 gives whole seconds; a
                     // device recorded at second 1000 is dropped from unknownDevices once
                     // currentSeconds reaches 1060.
-                    currentSeconds = DateTime.Now.Ticks / 10000000L;
+                    currentSeconds = DateTime.Now.Ticks / TimeSpan.TicksPerSecond;
                     // Removal is deferred to a second loop because a Dictionary cannot be changed
                     // while it is being enumerated.
                     devicesToCleanUp = new List<SytarexOnlineDevice>();
@@ -542,7 +542,7 @@ namespace SolbeVo.Device_Discoverers
                                 // Add throws if the device is already a key, and that exception is
                                 // swallowed by the outer catch, which also skips the Monitor.Exit
                                 // below.
-                                unknownDevices.Add(device, DateTime.Now.Ticks / 10000000L);
+                                unknownDevices.Add(device, DateTime.Now.Ticks / TimeSpan.TicksPerSecond);
                             }
                             else if (_unresponsiveDevices.ContainsKey(device))
                             {
