@@ -135,14 +135,14 @@ namespace SYTAREX.MvvmLight.Utilities
             if (collection != null)
             {
                 // Sorting a copy and moving items raises Move notifications rather than a Reset.
-                List<T> itCopy = collection.ToList<T>();
-                itCopy.Sort(comparer);
-                for (int index = 0; index < itCopy.Count; index++)
+                List<T> sortedCopy = collection.ToList<T>();
+                sortedCopy.Sort(comparer);
+                for (int index = 0; index < sortedCopy.Count; index++)
                 {
                     // Moves run in sorted order, so each item is placed at its final index; it is
                     // taken from its current place at or after that index, so duplicate and
                     // equal-valued items end up in comparer order too.
-                    collection.Move(collection.Skip(index).ToList().IndexOf(itCopy[index]) + index, index);
+                    collection.Move(collection.Skip(index).ToList().IndexOf(sortedCopy[index]) + index, index);
                 }
             }
         }
