@@ -90,7 +90,7 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                             if (_activeDevice.IsRemoteDevice && remoteDetails != null)
                             {
                                 if (remoteDetails.UsesNAT)
-                                    result = IdpDevice.IdpClientRebootRequest(deviceMacAddress, remoteDetails.IpAddress, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
+                                    result = IdpDevice.IdpClientRebootRequest(deviceMacAddress, remoteDetails.IpAddress, DEFAULT_WAIT_MS, remoteDetails.ManagementPort);
                                 else
                                     result = IdpDevice.IdpClientRebootRequest(deviceMacAddress, remoteDetails.IpAddress, DEFAULT_WAIT_MS); ;
                             }
@@ -109,7 +109,7 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                 if (_activeDevice.IsRemoteDevice && remoteDetails != null)
                                 {
                                     if (remoteDetails.UsesNAT)
-                                        result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
+                                        result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS, remoteDetails.ManagementPort);
                                     else
                                         result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
                                 }
@@ -276,7 +276,7 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                 if (_activeDevice.IsRemoteDevice && remoteDetails != null)
                                 {
                                     if (remoteDetails.UsesNAT)
-                                        result = IdpDevice.IdpClientDeviceInfoRequest(deviceMacAddress, remoteDetails.IpAddress, out deviceInfo, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
+                                        result = IdpDevice.IdpClientDeviceInfoRequest(deviceMacAddress, remoteDetails.IpAddress, out deviceInfo, DEFAULT_WAIT_MS, remoteDetails.ManagementPort);
                                     else
                                         result = IdpDevice.IdpClientDeviceInfoRequest(deviceMacAddress, remoteDetails.IpAddress, out deviceInfo, DEFAULT_WAIT_MS);
                                 }
@@ -295,7 +295,7 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                     if (_activeDevice.IsRemoteDevice && remoteDetails != null)
                                     {
                                         if (remoteDetails.UsesNAT)
-                                            result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
+                                            result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS, remoteDetails.ManagementPort);
                                         else
                                             result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
                                     }
@@ -394,7 +394,7 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                             if (_activeDevice.IsRemoteDevice && remoteDetails != null)
                             {
                                 if (remoteDetails.UsesNAT)
-                                    result = IdpDevice.IdpClientNetworkSettingRequest(deviceMacAddress, remoteDetails.IpAddress, dhcpEnabled, ipAddress, subnetMask, defaultGateway, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
+                                    result = IdpDevice.IdpClientNetworkSettingRequest(deviceMacAddress, remoteDetails.IpAddress, dhcpEnabled, ipAddress, subnetMask, defaultGateway, DEFAULT_WAIT_MS, remoteDetails.ManagementPort);
                                 else
                                     result = IdpDevice.IdpClientNetworkSettingRequest(deviceMacAddress, remoteDetails.IpAddress, dhcpEnabled, ipAddress, subnetMask, defaultGateway, DEFAULT_WAIT_MS);
                             }
@@ -413,7 +413,7 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                 if (_activeDevice.IsRemoteDevice && remoteDetails != null)
                                 {
                                     if (remoteDetails.UsesNAT)
-                                        result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
+                                        result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS, remoteDetails.ManagementPort);
                                     else
                                         result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
                                 }
@@ -458,7 +458,7 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                     if (_activeDevice.IsRemoteDevice && remoteDetails != null)
                     {
                         if (remoteDetails.UsesNAT)
-                            returnValue = IdpDevice.IdpClientDiscoverRequest(remoteDetails.IpAddress, IdpOptionType.IDP_OPTION_TYPE_COMPATIBILITY_ID, DEFAULT_WAIT_MS, out discoveryResponse, (int)remoteDetails.ManagementPort);
+                            returnValue = IdpDevice.IdpClientDiscoverRequest(remoteDetails.IpAddress, IdpOptionType.IDP_OPTION_TYPE_COMPATIBILITY_ID, DEFAULT_WAIT_MS, out discoveryResponse, remoteDetails.ManagementPort);
                         else
                             returnValue = IdpDevice.IdpClientDiscoverRequest(remoteDetails.IpAddress, IdpOptionType.IDP_OPTION_TYPE_COMPATIBILITY_ID, DEFAULT_WAIT_MS, out discoveryResponse);
                     }
@@ -501,7 +501,7 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                             if (_activeDevice.IsRemoteDevice && remoteDetails != null)
                             {
                                 if (remoteDetails.UsesNAT)
-                                    result = IdpDevice.IdpClientPortStatisticsRequest(deviceMacAddress, remoteDetails.IpAddress, portIndex, out txBytes, out rxBytes, out errBytes, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
+                                    result = IdpDevice.IdpClientPortStatisticsRequest(deviceMacAddress, remoteDetails.IpAddress, portIndex, out txBytes, out rxBytes, out errBytes, DEFAULT_WAIT_MS, remoteDetails.ManagementPort);
                                 else
                                     result = IdpDevice.IdpClientPortStatisticsRequest(deviceMacAddress, remoteDetails.IpAddress, portIndex, out txBytes, out rxBytes, out errBytes, DEFAULT_WAIT_MS);
                             }
@@ -520,7 +520,7 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                 if (_activeDevice.IsRemoteDevice && remoteDetails != null)
                                 {
                                     if (remoteDetails.UsesNAT)
-                                        result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS, (int)remoteDetails.ManagementPort);
+                                        result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS, remoteDetails.ManagementPort);
                                     else
                                         result = IdpDevice.IdpClientAuthenticationRequest(deviceMacAddress, remoteDetails.IpAddress, _activeDevice.AuthenticationUserName, _activeDevice.AuthenticationPassword, DEFAULT_WAIT_MS);
                                 }
