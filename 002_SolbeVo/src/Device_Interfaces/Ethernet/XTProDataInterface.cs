@@ -186,7 +186,7 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                     buff = new Byte[XTPRO_MAX_PACKET_LENGTH];
                                     _connectionStream.Read(buff, 0, buff.Length);
 
-                                    request = XDocument.Parse(Encoding.ASCII.GetString(buff).TrimEnd(new char[] { '\0' }));
+                                    request = XDocument.Parse(Encoding.ASCII.GetString(buff).TrimEnd('\0'));
                                     if (request.Root != null && request.Root.Name == "xresp" && request.Root.HasElements)
                                     {
                                         xmlResponse = request.Root.Element("error");
@@ -308,7 +308,7 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                     buff = new Byte[XTPRO_MAX_PACKET_LENGTH];
                                     _connectionStream.Read(buff, 0, buff.Length);
 
-                                    request = XDocument.Parse(Encoding.ASCII.GetString(buff).TrimEnd(new char[] { '\0' }));
+                                    request = XDocument.Parse(Encoding.ASCII.GetString(buff).TrimEnd('\0'));
                                     if (request.Root != null && request.Root.Name == "xresp" && request.Root.HasElements)
                                     {
                                         xmlResponse = request.Root.Element("error");
@@ -454,7 +454,7 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                             // devices use the fixed default port.
                             if (remoteDetails.UsesNAT)
                             {
-                                connection = _tcpClient.BeginConnect(remoteDetails.IpAddress, (int)remoteDetails.DataPort, null, null);        
+                                connection = _tcpClient.BeginConnect(remoteDetails.IpAddress, remoteDetails.DataPort, null, null);        
                             }
                             else
                             {
