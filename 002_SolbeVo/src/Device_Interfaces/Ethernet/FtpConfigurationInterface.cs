@@ -237,7 +237,7 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                                         // Uses integer arithmetic, so the percentage rounds
                                                         // down. bytesWritten * 100 would overflow int for
                                                         // buffers above about 21 MB.
-                                                        progress = (int)((bytesWritten * 100)/ configBuf.Length);
+                                                        progress = (bytesWritten * 100)/ configBuf.Length;
                                                         ReportProgressChanged(progress, "Writing Configuration File...");
 
                                                         chunkLen = (configBuf.Length - bytesWritten) < 100 ? configBuf.Length-bytesWritten : 100;
@@ -252,7 +252,7 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                                         bytesWritten += chunkLen; 
                                                     }
 
-                                                    progress = (int)((bytesWritten * 100) / configBuf.Length);
+                                                    progress = (bytesWritten * 100) / configBuf.Length;
                                                     ReportProgressChanged(progress, "Writing Configuration File...");
 
                                                     // A cancelled upload is aborted, not closed, so the
