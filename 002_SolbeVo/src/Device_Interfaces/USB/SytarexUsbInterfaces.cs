@@ -84,15 +84,15 @@ namespace SolbeVo.Device_Interfaces.USB
             status = SytarexDeviceStatus.INVALID;
             if (GetConnectionStatus() == InterfaceConnectionStatus.DEVICE_CONNECTED)
             {
-                SytarexUsb.SytarexUsbDeviceStatus tempStatus;
+                SytarexUsb.SytarexUsbDeviceStatus usbStatus;
                 lock (_activeDevice.DeviceBusyLock)
                 {
-                    result = SytarexUsb.GetDeviceStatus(_activeDevice, out tempStatus, 2000);
+                    result = SytarexUsb.GetDeviceStatus(_activeDevice, out usbStatus, 2000);
                     if (result)
                     {
                         // Several low-level startup failures collapse into INITIALIZATION_ERROR,
                         // so callers cannot tell which one occurred.
-                        switch (tempStatus)
+                        switch (usbStatus)
                         {
                             case SytarexUsb.SytarexUsbDeviceStatus.NORMAL:
                                 status = SytarexDeviceStatus.NORMAL;
