@@ -92,7 +92,7 @@ namespace SolbeVo.Device_Interfaces.Ethernet
                                 if (remoteDetails.UsesNAT)
                                     result = IdpDevice.IdpClientRebootRequest(deviceMacAddress, remoteDetails.IpAddress, DEFAULT_WAIT_MS, remoteDetails.ManagementPort);
                                 else
-                                    result = IdpDevice.IdpClientRebootRequest(deviceMacAddress, remoteDetails.IpAddress, DEFAULT_WAIT_MS); ;
+                                    result = IdpDevice.IdpClientRebootRequest(deviceMacAddress, remoteDetails.IpAddress, DEFAULT_WAIT_MS);
                             }
                             else if (IsDeviceReachable)
                                 result = IdpDevice.IdpClientRebootRequest(deviceMacAddress, _activeDevice.StaticIpAddress, DEFAULT_WAIT_MS);
