@@ -136,7 +136,7 @@ namespace SolbeVo.Device_Discoverers
                 {
                     // The sender given by the plugin is forwarded unchanged, unlike the USB
                     // discoverer, which always reports itself.
-                    this.DeviceAttached(sender, new SytarexDeviceDiscoveryEventArgs((new SytarexOnlineDevice(e.Device, CommunicationInterfaces.CUSTOM, this.CustomInterfaceDllName))));
+                    this.DeviceAttached(sender, new SytarexDeviceDiscoveryEventArgs(new SytarexOnlineDevice(e.Device, CommunicationInterfaces.CUSTOM, this.CustomInterfaceDllName)));
                 }
             }
         }
@@ -147,7 +147,7 @@ namespace SolbeVo.Device_Discoverers
             {
                 if (this.DeviceDetached != null)
                 {
-                    this.DeviceDetached(sender, new SytarexDeviceDiscoveryEventArgs((new SytarexOnlineDevice(e.Device, CommunicationInterfaces.CUSTOM, this.CustomInterfaceDllName))));
+                    this.DeviceDetached(sender, new SytarexDeviceDiscoveryEventArgs(new SytarexOnlineDevice(e.Device, CommunicationInterfaces.CUSTOM, this.CustomInterfaceDllName)));
                 }
             }
         }
